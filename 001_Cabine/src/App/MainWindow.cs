@@ -1,0 +1,6 @@
+namespace Cabine.App;
+
+internal static class MainWindow
+{
+    internal const string PrefixoTrabalhoTeste = "Teste ";
+}

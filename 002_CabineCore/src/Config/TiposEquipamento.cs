@@ -1,0 +1,15 @@
+/*
+ * Gives each equipment type's display name; anything other than Totem or EspelhoMagico shows as
+ * "Cabine de fotos".
+ */
+namespace Cabine.Core.Config;
+
+public static class TiposEquipamento
+{
+    public static string Nome(TipoEquipamento tipo) => tipo switch
+    {
+        TipoEquipamento.Totem       => "Totem",
+        TipoEquipamento.EspelhoMagico => "Espelho Mágico",
+        _                           => "Cabine de fotos",
+    };
+}

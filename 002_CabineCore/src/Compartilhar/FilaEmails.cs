@@ -23,6 +23,9 @@ public sealed class PedidoEmail
     public DateTime CriadoEm { get; set; } = DateTime.Now;
 }
 
+/// <summary>O que fazer com um pedido depois de uma tentativa de envio.</summary>
+public enum AcaoEmail { Enviado, Descartar, PausarFila, TentarDepois }
+
 /// <summary>
 /// Fila de entrega por e-mail da contingência sem internet.
 /// Cada pedido é um arquivo JSON em &lt;evento&gt;/Envios/Emails: Adicionar grava com ArquivoJson.Salvar

@@ -210,6 +210,12 @@ public sealed class ConfigCabine
     public int PortaServidor { get; set; } = 8080;
 }
 
+/// <summary>Origem da foto: a webcam, ou a câmera Canon pelo SDK (EDSDK).</summary>
+public enum TipoCamera { Webcam, Canon }
+
+/// <summary>Resolução pedida à webcam; entra pelo nome na <see cref="ConfigCabine.ChaveCamera"/>.</summary>
+public enum ResolucaoWebcam { Maxima, Hd720, FullHd1080 }
+
 /// <summary>
 /// Contagem local do papel da impressora.
 /// </summary>

@@ -4,6 +4,8 @@
  */
 namespace Cabine.Core.Config;
 
+public enum TipoEquipamento { CabineDeFotos, EspelhoMagico, Totem }
+
 public static class TiposEquipamento
 {
     public static string Nome(TipoEquipamento tipo) => tipo switch

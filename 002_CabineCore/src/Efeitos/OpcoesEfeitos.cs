@@ -1,5 +1,8 @@
 namespace Cabine.Core.Efeitos;
 
+public enum ModoFundo { Original, TelaVerde, Trocar, Desfocar, PretoBranco }
+public enum EfeitoArtistico { Nenhum, Cartoon, Lapis, Quadrinhos, Aquarela, PopArt, PretoBrancoDramatico }
+
 /// <summary>Transformações opcionais escolhidas nas configurações para cada foto.</summary>
 public sealed record OpcoesEfeitos(
     ModoFundo Fundo = ModoFundo.Original,

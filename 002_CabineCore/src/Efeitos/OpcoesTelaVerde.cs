@@ -1,5 +1,7 @@
 namespace Cabine.Core.Efeitos;
 
+public enum CorTelaVerde { Verde, Azul, Escolhida }
+
 /// <summary>
 /// Como a retirada do fundo da tela verde ou azul é feita: a cor do fundo (ou uma cor escolhida),
 /// a sensibilidade da cor, a suavidade das bordas, se o reflexo é tirado e se a limpeza usa IA.

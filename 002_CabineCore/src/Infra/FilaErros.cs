@@ -287,3 +287,16 @@ public sealed class FilaErros
         return limpo.Length > maximo ? limpo[..maximo] : limpo;
     }
 }
+
+/// <summary>Um erro guardado na fila; repetições somam em <see cref="Vezes"/>.</summary>
+public sealed class ErroGuardado
+{
+    /// <summary>Quando aconteceu a primeira vez, em texto ISO ("o").</summary>
+    public string Quando { get; set; } = "";
+    public string Nivel { get; set; } = "";
+    public string Origem { get; set; } = "";
+    public string Mensagem { get; set; } = "";
+    public string Detalhe { get; set; } = "";
+    public string Assinatura { get; set; } = "";
+    public int Vezes { get; set; } = 1;
+}

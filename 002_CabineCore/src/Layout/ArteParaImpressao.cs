@@ -1,5 +1,5 @@
 /*
- * Layout option enums; each unset value is its first member, which for FiltroFoto is Nenhum.
+ * Layout option enums; each unset value is its first member. FiltroFoto lives in AjusteFoto.cs.
  */
 namespace Cabine.Core.Layout;
 
@@ -23,17 +23,6 @@ public enum TipoElemento
 public enum AlinhamentoTexto { Esquerda, Centro, Direita }
 
 public enum DestinoQr { FotoDaSessao, GaleriaDoEvento }
-
-public enum FiltroFoto
-{
-    Nenhum,
-    PretoBranco,
-    Sepia,
-    Quente,
-    Frio,
-    Vivo,
-    Suave,
-}
 
 public enum TipoExemplo
 {

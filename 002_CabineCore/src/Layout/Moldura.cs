@@ -115,7 +115,7 @@ public static class AnalisadorArte
             // For a non-strip format the longer side is divided by 6: 1800 px gives 300 dpi and no
             // warning, 1200 gives 200 and the milder warning, and 840 gives 140 and the blurry
             // one.
-            double eixoMaior = Math.Max(w, h) / (f == FormatoArte.Strip15x5 ? 4.0 : 6.0);
+            double eixoMaior = Math.Max(w, h) / (f == FormatoArte.Tirinha ? 4.0 : 6.0);
             if (eixoMaior < DpiMinimoAceitavel)
                 resultado.Avisos.Add($"Resolução muito baixa ({eixoMaior:0} dpi). A arte vai sair borrada " +
                                      $"na impressão. Peça ao designer um arquivo maior.");

@@ -66,9 +66,13 @@ public static class Imagens
             return Girar(bitmap, rotacaoGraus);
     }
 
-    /// <summary>Abre uma imagem qualquer em bitmap, sem redução.</summary>
-    public static SKBitmap AbrirArquivo(string caminho) =>
-        SKBitmap.Decode(File.ReadAllBytes(caminho));
+    /// <summary>Abre uma imagem qualquer em bitmap, sem redução; null se o conteúdo não é imagem.</summary>
+    public static SKBitmap? AbrirArquivo(string caminho)
+    {
+        // Decoding through SKData gives null for unreadable bytes, where the byte[] overload throws.
+        using var dados = SKData.CreateCopy(File.ReadAllBytes(caminho));
+        return SKBitmap.Decode(dados);
+    }
 
     /// <summary>
     /// A mesma imagem girada em 90, 180 ou 270 graus.

@@ -2,7 +2,8 @@
  * Checks a customer's frame PNG against the paper sizes. Analisar by path opens the file, turns
  * any open failure into a single error and disposes the bitmap afterwards. The bitmap overload
  * picks the format, either forced or detected from the pixel size, then checks transparency,
- * effective dpi and exact aspect ratio. Errors reject the art while warnings only alert, and
+ * finds the transparent holes and the sheet layout, and checks effective dpi and exact aspect
+ * ratio. Errors reject the art while warnings only alert, and
  * Valida reads only the errors and the format.
  */
 using SkiaSharp;
@@ -71,12 +72,14 @@ public static class AnalisadorArte
         // A forced format skips detection, so the dpi and ratio checks below are made against the
         // forced paper even if the art's size fits another.
         var formato = formatoForcado ?? Formatos.Detectar(w, h, 0.05);
-        var buracos = new List<Retangulo>();
 
         // Bitmaps whose alpha type is Opaque skip the pixel scan and count as having no
         // transparency.
         bool temTransparencia = arte.AlphaType != SKAlphaType.Opaque &&
                                 DetectorBuracos.TemTransparencia(arte);
+        // The holes are looked for only in art with transparency, and the sheet layout only when
+        // there is a format and at least one hole.
+        var buracos = temTransparencia ? DetectorBuracos.Detectar(arte) : new List<Retangulo>();
 
         var resultado = new ResultadoAnalise
         {
@@ -84,7 +87,7 @@ public static class AnalisadorArte
             AlturaArte = h,
             Formato = formato,
             Buracos = buracos,
-            Layout = null
+            Layout = formato is { } paraLayout && buracos.Count > 0 ? CalculadorLayout.Calcular(w, h, buracos, paraLayout) : null
         };
 
         // Without a format this error is added, and every format-based check below is skipped.

@@ -22,7 +22,8 @@ public static class MarcaDagua
     /// <summary>Devolve o JPEG com a marca. Se não conseguir ler o original, devolve como veio.</summary>
     public static byte[] Aplicar(byte[] jpeg, int qualidade = 92)
     {
-        using var original = SKBitmap.Decode(jpeg);
+        using var dados = SKData.CreateCopy(jpeg);
+        using var original = SKBitmap.Decode(dados);
         // An unreadable JPEG comes back unchanged, so the caller still has bytes to upload, only
         // without the mark.
         if (original is null) return jpeg; // fail-soft: não quebra o upload

@@ -28,6 +28,26 @@ public class RepositorioEventosTests
     }
 
     [Fact]
+    public void CriaOEventoComAsJanelasDaArteComoEspacosDeFoto()
+    {
+        using var pasta = new PastaTemporaria();
+        var repositorio = new RepositorioEventos(pasta["Eventos"]);
+        string arte = Desenho.Png(pasta["moldura.png"], Desenho.Arte(1200, 1800, SKColors.Gold, new SKRectI(100, 100, 1100, 800), new SKRectI(100, 900, 1100, 1600)));
+        File.WriteAllBytes(pasta["lixo.png"], [0]);
+
+        var (evento, erros) = repositorio.Criar(" Casamento ", [arte, pasta["lixo.png"]], new DateTime(2026, 6, 1));
+
+        Assert.Equal("2026-06-01_Casamento", evento!.Id);
+        Assert.Contains(erros, e => e.StartsWith("lixo.png: "));
+        var criada = Assert.Single(evento.ArtesAtivas);
+        Assert.Equal((FormatoArte.Vertical10x15, 2), (criada.Formato, criada.FotosPorSessao));
+        Assert.Equal(new Retangulo(100, 900, 1000, 700), criada.Buracos[1]);
+        Assert.True(File.Exists(repositorio.CaminhoArte(evento, criada)));
+        Assert.Equal(2, repositorio.AbrirLayout(evento, criada).EspacosDeFoto);
+        Assert.Equal(2, repositorio.Carregar(evento.Id)!.Artes[0].Buracos.Count);
+    }
+
+    [Fact]
     public void SalvarLayoutGravaOPngComOBuracoTransparenteEGuardaOsBuracos()
     {
         using var pasta = new PastaTemporaria();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Cabine.Core.Configuracao;
 using Cabine.Core.Impressao;
 using Cabine.Core.Infra;
 

@@ -42,7 +42,7 @@ internal static class PerfisDnp
 
     /// <summary>O perfil que a impressora monta para a configuração informada. Com a janela aberta, quem pede
     /// é a própria impressora: o que foi escolhido nela volta aqui.</summary>
-    public static byte[]? PassarPeloDriver(IntPtr janela, string fila, byte[] entrada, bool mostrarJanela)
+    public static byte[]? PassarPeloDriver(IntPtr janela, string fila, byte[] entrada, bool mostrarJanela = false)
     {
         var padroes = new PrinterDefaults { DesiredAccess = 8 }; // 8 = acesso de uso da impressora
         if (!OpenPrinter(fila, out var handle, ref padroes))

@@ -18,4 +18,6 @@ public sealed record StatusImpressora(
     string? Modelo = null,
     string? SituacaoCorte = null,
     // Uma ação que cabe na mão (se houver) neste estado.
-    string? Dica = null);
+    string? Dica = null,
+    // A tirinha sai cortada nesta impressora (null: não deu para saber).
+    bool? TirinhaGarantida = null);

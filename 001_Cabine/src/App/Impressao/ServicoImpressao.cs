@@ -85,7 +85,7 @@ public sealed class ServicoImpressao : IDisposable
     /// Written by the worker and read by UI code on other threads. Each update swaps in a whole new
     /// record, so a reader gets either the old status or the new one.
     /// </summary>
-    private volatile StatusImpressora _ultimoStatus = new(false, "Verificando impressora…");
+    private volatile StatusImpressora _ultimoStatus = new(false, "Verificando impressora…", 0);
 
     /// <summary>Chamado (de segundo plano) quando a situação da impressora muda.</summary>
     public event Action<StatusImpressora>? StatusMudou;
@@ -1685,8 +1685,8 @@ public sealed class ServicoImpressao : IDisposable
                 // The status is ready only with no problems at all, so waiting copies alone
                 // already make it not ready.
                 status = problemas.Count == 0
-                    ? new StatusImpressora(true, $"{fila.FullName} ({fila.QueuePort?.Name}, ligada): pronta", pendentes + copiasPendentes, ModeloImpressora: modelo, SituacaoCorteTirinha: corteLinha, OrientacaoImpressora: orientacao, CorteGarantido: corteSimples)
-                    : new StatusImpressora(false, NomeCurto(fila.FullName) + ": " + string.Join(", ", problemas), pendentes + copiasPendentes, foraDePapel, ModeloImpressora: modelo, SituacaoCorteTirinha: corteLinha, OrientacaoImpressora: orientacao, CorteGarantido: corteSimples);
+                    ? new StatusImpressora(true, $"{fila.FullName} ({fila.QueuePort?.Name}, ligada): pronta", pendentes + copiasPendentes, Modelo: modelo, SituacaoCorte: corteLinha, Dica: orientacao, TirinhaGarantida: corteSimples)
+                    : new StatusImpressora(false, NomeCurto(fila.FullName) + ": " + string.Join(", ", problemas), pendentes + copiasPendentes, foraDePapel, Modelo: modelo, SituacaoCorte: corteLinha, Dica: orientacao, TirinhaGarantida: corteSimples);
 
                 // StatusImpressora is compared by value, so a problem is logged only when the
                 // status text or another field changes, not every 5 seconds.

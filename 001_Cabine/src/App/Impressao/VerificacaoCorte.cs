@@ -41,8 +41,8 @@ internal static class VerificacaoCorte
         }
         anotar($"Fila usada (offline, não imprime): {offline.FullName}, porta {offline.QueuePort?.Name}, XPS nativo: {offline.IsXpsDevice}.");
 
-        var ticket2 = ServicoImpressao.CriarTicket(offline, doisPolegadas: true);
-        var ticketPadrao = ServicoImpressao.CriarTicket(offline, doisPolegadas: false);
+        var ticket2 = ServicoImpressao.CriarTicket(offline, corteDuasPolegadas: true);
+        var ticketPadrao = ServicoImpressao.CriarTicket(offline, corteDuasPolegadas: false);
 
         // o corte mexe em bytes ESPECÍFICOS do DEVMODE: são essas posições que se procuram
         // depois nos trabalhos
@@ -237,7 +237,7 @@ internal static class VerificacaoCorte
                 travado = !new StreamReader(xml).ReadToEnd().Contains("CUT_2INCH", StringComparison.Ordinal);
             }
             if (original != null && travado) ServicoImpressao.AplicarComoPadrao(ligada, original);
-            else ServicoImpressao.AplicarComoPadrao(ligada, ServicoImpressao.CriarTicket(ligada, doisPolegadas: false));
+            else ServicoImpressao.AplicarComoPadrao(ligada, ServicoImpressao.CriarTicket(ligada, corteDuasPolegadas: false));
             using var conferido = new PrintQueue(servidor, ligada.Name);
             using var doAtual = conferido.UserPrintTicket?.GetXmlStream();
             var ficou = doAtual == null || new StreamReader(doAtual).ReadToEnd().Contains("CUT_2INCH", StringComparison.Ordinal);

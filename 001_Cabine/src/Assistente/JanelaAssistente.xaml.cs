@@ -16,7 +16,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Cabine.App.Impressao;
-using Cabine.App.Pagamento;
 using Cabine.Core.Infra;
 using Cabine.Core.Layout;
 
@@ -99,9 +98,9 @@ public partial class JanelaAssistente : System.Windows.Window
         // The config is passed as a lambda, not as a value, so a later combo box change reaches
         // the running service.
         _principal = new ServicoImpressao(() => _cfg.ConfigPrincipal,
-            System.IO.Path.Combine(ConfigAssistente.Pasta, "Pendentes", "principal"), incluirOutras: true);
+            System.IO.Path.Combine(ConfigAssistente.Pasta, "Pendentes", "principal"), doAssistente: true);
         _secundaria = new ServicoImpressao(() => _cfg.ConfigSecundaria,
-            System.IO.Path.Combine(ConfigAssistente.Pasta, "Pendentes", "secundaria"), incluirOutras: true);
+            System.IO.Path.Combine(ConfigAssistente.Pasta, "Pendentes", "secundaria"), doAssistente: true);
         // Status events can come off the UI thread; the printer name is read when the update runs,
         // so a printer cleared meanwhile blanks its text.
         _principal.StatusMudou += s => Dispatcher.BeginInvoke(() => MostrarStatus(TxtStatusPrincipal, s, _cfg.ConfigPrincipal.Impressora));
@@ -120,6 +119,7 @@ public partial class JanelaAssistente : System.Windows.Window
         MostrarStatus(TxtStatusSecundaria, _secundaria.UltimoStatus, _cfg.ConfigSecundaria.Impressora);
 
         ListaImpressoes.ItemsSource = _ultimas;
+        TxtCodigo.Text = _cfg.Codigo[..3] + " " + _cfg.Codigo[3..];
         MostrarEnderecos();
 
         // Runs while _carregando is still true, so filling the combo boxes and checking the radio
@@ -167,12 +167,11 @@ public partial class JanelaAssistente : System.Windows.Window
                 AoImprimir = Imprimir,
                 AoStatus = Status,
             };
-            // Contact may come off the UI thread; the device name is shown when it is given,
-            // otherwise the IP.
-            iniciando.Contato += (ip, aparelho) => Dispatcher.BeginInvoke(() =>
+            // Contact may come off the UI thread; the tablet's IP is shown.
+            iniciando.Contato += ip => Dispatcher.BeginInvoke(() =>
             {
                 _ultimoContato = System.DateTime.Now;
-                _ipDoIpad = string.IsNullOrWhiteSpace(aparelho) ? ip : aparelho;
+                _ipDoIpad = ip;
                 MostrarContato();
             });
             iniciando.Iniciar();
@@ -335,11 +334,12 @@ public partial class JanelaAssistente : System.Windows.Window
     /// Builds the anonymous status object the server returns; pronta is true when at least one
     /// printer is chosen.
     /// </summary>
-    private object Status(string codigo)
+    private object Status(string? codigo)
     {
         return new
         {
             ok = true,
+            codigo = codigo is null ? (bool?)null : ServidorAssistente.CodigoConfere(codigo, _cfg.Codigo),
             nome = "IxtaLia Assistente de Impressão",
             computador = System.Environment.MachineName,
             versao = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3),
@@ -612,9 +612,9 @@ public partial class JanelaAssistente : System.Windows.Window
     /// </summary>
     private static string NomeFormato(FormatoArte f) => f switch
     {
-        FormatoArte.Tirinha2x6 => "Tirinha",
+        FormatoArte.Tirinha => "Tirinha",
         FormatoArte.Polaroid => "Polaroid",
-        FormatoArte.Foto10x15 => "10x15",
+        FormatoArte.Vertical10x15 => "10x15",
         _ => "10x15 horizontal",
     };
 
@@ -650,6 +650,11 @@ public partial class JanelaAssistente : System.Windows.Window
     /// a foto entre duas vezes na fila.</summary>
     private RespostaImpressao Imprimir(string codigo, string formatoNome, int copias, string? nome, string? sessao, byte[] foto, string ip)
     {
+        if (!ServidorAssistente.CodigoConfere(codigo, _cfg.Codigo))
+        {
+            Log.Aviso($"Pedido de impressão com o código errado (iPad {ip}).");
+            return new RespostaImpressao(403, false, "Código errado. Confira o código na tela do assistente.");
+        }
         // A blank session turns off deduplication: every request is handled as new.
         var chave = string.IsNullOrWhiteSpace(sessao) ? null : sessao;
         if (chave is not null)

@@ -87,4 +87,89 @@ public class RepositorioEventosTests
         Assert.Contains(erros, e => e.Contains("fora da arte"));
         Assert.Empty(Directory.GetFiles(repositorio.PastaArte(evento), "*.png"));
     }
+
+    [Fact]
+    public void DuplicaComArtesEAparenciaSemLinkSenhaOriginaisNemContadores()
+    {
+        using var pasta = new PastaTemporaria();
+        var repositorio = new RepositorioEventos(pasta["Eventos"]);
+        string moldura = Desenho.Png(pasta["moldura.png"], Desenho.Arte(400, 600, SKColors.Gold, new SKRectI(40, 40, 360, 560)));
+        var origem = repositorio.Criar("Festa", [moldura], new DateTime(2020, 1, 2)).Evento!;
+        origem.Config.LogoEvento = "logo.png";
+        origem.Config.SenhaGaleria = "1234";
+        origem.Config.LinkMarca = new LinkMarcaCliente { Codigo = "abc" };
+        repositorio.Salvar(origem);
+        File.WriteAllText(Path.Combine(repositorio.Pasta(origem), "logo.png"), "logo");
+        File.WriteAllText(Path.Combine(repositorio.PastaOriginais(origem), "s_1.jpg"), "foto");
+        var estado = new EstadoEvento();
+        estado.ContarSessao(1);
+        repositorio.SalvarEstado(origem, estado);
+
+        var copia = repositorio.Duplicar(origem, " Festa 2 ")!;
+
+        Assert.Equal(($"{DateTime.Now:yyyy-MM-dd}_Festa 2", "Festa 2", DateTime.Today), (copia.Id, copia.Nome, copia.CriadoEm.Date));
+        Assert.Equal((null, null, "abc"), (copia.Config.LinkMarca, copia.Config.SenhaGaleria, origem.Config.LinkMarca.Codigo));
+        Assert.Equal(origem.Artes[0].Buracos, repositorio.Carregar(copia.Id)!.Artes[0].Buracos);
+        Assert.True(File.Exists(repositorio.CaminhoArte(copia, copia.Artes[0])));
+        Assert.Equal("logo", File.ReadAllText(Path.Combine(repositorio.Pasta(copia), "logo.png")));
+        Assert.Empty(Directory.GetFiles(repositorio.PastaOriginais(copia)));
+        Assert.Equal(0, repositorio.CarregarEstado(copia).TotalSessoes);
+        Assert.EndsWith("_Festa 2 (2)", repositorio.Duplicar(origem, "Festa 2")!.Id);
+        Assert.Null(repositorio.Duplicar(origem, "  "));
+    }
+
+    [Fact]
+    public void AdicionaETrocaArteMantendoOsEspacosSoQuandoFormatoETamanhoFicam()
+    {
+        using var pasta = new PastaTemporaria();
+        var repositorio = new RepositorioEventos(pasta["Eventos"]);
+        var evento = new Evento { Id = "artes", Nome = "Artes" };
+        string Arte(string nome, int largura, int altura, params SKRectI[] janelas) => Desenho.Png(pasta[nome], Desenho.Arte(largura, altura, SKColors.Navy, janelas));
+        string opaca = Arte("opaca.png", 400, 600);
+
+        var (arte, _) = repositorio.AdicionarArte(evento, Arte("vertical.png", 400, 600, new SKRectI(40, 40, 360, 280), new SKRectI(40, 320, 360, 560)));
+        Assert.Equal(("vertical.png", 2), (Assert.Single(repositorio.Carregar("artes")!.Artes).Arquivo, arte!.Buracos.Count));
+        var (recusada, erros) = repositorio.AdicionarArte(evento, opaca);
+        Assert.Null(recusada);
+        Assert.NotEmpty(erros);
+        Assert.Single(evento.Artes);
+
+        // Mesmo formato e tamanho: os espaços e as poses ficam; o layout do editor sai.
+        arte.Poses = [1, 1];
+        arte.Projeto = "vertical.layout.json";
+        Assert.True(repositorio.TrocarArte(evento, arte, Arte("nova.png", 400, 600, new SKRectI(40, 40, 360, 560))).Sucesso);
+        Assert.Equal(("nova.png", 2, 1, null), (arte.Arquivo, arte.Buracos.Count, arte.FotosPorSessao, arte.Projeto));
+
+        // Outro formato: valem os espaços da arte nova e o ajuste recomeça.
+        arte.Ajuste.Zoom = 2;
+        Assert.True(repositorio.TrocarArte(evento, arte, Arte("deitada.png", 600, 400, new SKRectI(40, 40, 560, 360))).Sucesso);
+        Assert.Equal((FormatoArte.Horizontal10x15, new Retangulo(40, 40, 520, 320), 0, true), (arte.Formato, Assert.Single(arte.Buracos), arte.Poses.Count, arte.Ajuste.Padrao));
+
+        Assert.False(repositorio.TrocarArte(evento, arte, opaca).Sucesso);
+        var salva = Assert.Single(repositorio.Carregar("artes")!.Artes);
+        Assert.Equal(("deitada.png", FormatoArte.Horizontal10x15), (salva.Arquivo, salva.Formato));
+    }
+
+    [Fact]
+    public void ContadoresSomamDescontamSemFicarNegativosESobrevivemAoArquivo()
+    {
+        using var pasta = new PastaTemporaria();
+        var repositorio = new RepositorioEventos(pasta.Caminho);
+        var evento = new Evento { Id = "contas" };
+        var estado = repositorio.CarregarEstado(evento);
+        estado.ContarSessao(3);
+        estado.ContarSessao(2);
+        estado.DescontarSessao(2);
+        estado.ContarImpressoes(4);
+        estado.RegistrarFalhaImpressao(1);
+        repositorio.SalvarEstado(evento, estado);
+
+        var lido = repositorio.CarregarEstado(evento);
+        Assert.Equal((1, 3, 3, 1), (lido.TotalSessoes, lido.TotalFotos, lido.TotalImpressoes, lido.FalhasImpressao));
+        lido.DescontarSessao(9);
+        lido.DescontarSessao(9);
+        lido.RegistrarFalhaImpressao(5);
+        lido.ContarImpressoes(-2);
+        Assert.Equal((0, 0, 0, 6), (lido.TotalSessoes, lido.TotalFotos, lido.TotalImpressoes, lido.FalhasImpressao));
+    }
 }

@@ -45,7 +45,7 @@ public static class RenderizadorLayout
             }
             if (e.Tipo == TipoElemento.QrCode) continue;
 
-            byte alfa = (byte)Math.Round(Math.Clamp(e.Opacidade, 0, 1) * 255);
+            byte alfa = Alfa(e);
             canvas.Save();
             canvas.RotateDegrees((float)e.Rotacao, caixa.MidX, caixa.MidY);
             switch (e.Tipo)
@@ -87,7 +87,7 @@ public static class RenderizadorLayout
                 SKFontStyleWidth.Normal, e.Italico ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright))
             ?? SKTypeface.Default;
         using var fonte = new SKFont(tipo, (float)Math.Max(1, e.TamanhoFonte));
-        using var tinta = new SKPaint { IsAntialias = true, Color = ComAlfa(Cor(e.Cor, SKColors.Black), (byte)Math.Round(Math.Clamp(e.Opacidade, 0, 1) * 255)) };
+        using var tinta = new SKPaint { IsAntialias = true, Color = ComAlfa(Cor(e.Cor, SKColors.Black), Alfa(e)) };
         float espaco = (float)e.EspacoLetras;
         string[] linhas = e.Texto.Replace("\r\n", "\n").Split('\n');
         fonte.GetFontMetrics(out SKFontMetrics medidas);
@@ -114,6 +114,8 @@ public static class RenderizadorLayout
             y += alturaLinha;
         }
     }
+
+    private static byte Alfa(ElementoLayout e) => (byte)Math.Round(Math.Clamp(e.Opacidade, 0, 1) * 255);
 
     private static SKColor ComAlfa(SKColor cor, byte alfa) => cor.WithAlpha((byte)(cor.Alpha * alfa / 255));
 

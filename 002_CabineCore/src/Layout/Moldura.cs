@@ -3,8 +3,8 @@
  * any open failure into a single error and disposes the bitmap afterwards. The bitmap overload
  * picks the format, either forced or detected from the pixel size, then checks transparency,
  * finds the transparent holes and the sheet layout, and checks effective dpi and exact aspect
- * ratio. Errors reject the art while warnings only alert, and
- * Valida reads only the errors and the format.
+ * ratio. Errors reject the art while warnings only alert, and Valida reads only the errors and
+ * the format.
  */
 using SkiaSharp;
 
@@ -115,10 +115,10 @@ public static class AnalisadorArte
 
         if (formato is { } f)
         {
-            // For a non-strip format the longer side is divided by 6: 1800 px gives 300 dpi and no
-            // warning, 1200 gives 200 and the milder warning, and 840 gives 140 and the blurry
-            // one.
-            double eixoMaior = Math.Max(w, h) / (f == FormatoArte.Tirinha ? 4.0 : 6.0);
+            // The Polaroid's longer side is 4 in, so it is divided by 4 (1200 px gives 300 dpi); every
+            // other format's longer side is 6 in, divided by 6: 1800 px gives 300 dpi and no
+            // warning, 1200 gives 200 and the milder warning, and 840 gives 140 and the blurry one.
+            double eixoMaior = Math.Max(w, h) / (f == FormatoArte.Polaroid ? 4.0 : 6.0);
             if (eixoMaior < DpiMinimoAceitavel)
                 resultado.Avisos.Add($"Resolução muito baixa ({eixoMaior:0} dpi). A arte vai sair borrada " +
                                      $"na impressão. Peça ao designer um arquivo maior.");

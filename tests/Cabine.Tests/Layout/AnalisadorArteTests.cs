@@ -20,6 +20,19 @@ public class AnalisadorArteTests
     }
 
     [Fact]
+    public void AResolucaoSeMedePeloLadoMaiorDoFormato()
+    {
+        // Polaroid: 1200 px no lado de 4 polegadas são 300 dpi; tirinha: 720 px em 6 polegadas são 120.
+        using var polaroid = Desenho.Arte(900, 1200, SKColors.Navy, new SKRectI(100, 100, 800, 900));
+        var boa = AnalisadorArte.Analisar(polaroid);
+        Assert.Equal(FormatoArte.Polaroid, boa.Formato);
+        Assert.DoesNotContain(boa.Avisos, a => a.Contains("Resolução"));
+
+        using var tirinha = Desenho.Arte(240, 720, SKColors.Navy, new SKRectI(20, 40, 220, 200));
+        Assert.Contains(AnalisadorArte.Analisar(tirinha).Avisos, a => a.StartsWith("Resolução muito baixa (120 dpi)"));
+    }
+
+    [Fact]
     public void ArteSemTransparenciaOuIlegivelEhRecusada()
     {
         using var pasta = new PastaTemporaria();

@@ -291,7 +291,7 @@ public sealed class FilaErros
 /// <summary>Um erro guardado na fila; repetições somam em <see cref="Vezes"/>.</summary>
 public sealed class ErroGuardado
 {
-    /// <summary>Quando aconteceu a primeira vez, em texto ISO ("o").</summary>
+    /// <summary>Quando aconteceu pela última vez, em texto ISO ("o").</summary>
     public string Quando { get; set; } = "";
     public string Nivel { get; set; } = "";
     public string Origem { get; set; } = "";

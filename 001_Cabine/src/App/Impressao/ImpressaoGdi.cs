@@ -16,23 +16,23 @@ namespace Cabine.App.Impressao;
 /// <summary>Impressão clássica (GDI) de uma cópia, com o perfil (DEVMODE) escolhido.</summary>
 internal static class ImpressaoGdi
 {
-    private const int PontosX = 88, PontosY = 90, LarguraFisica = 110, AlturaFisica = 111, MargemX = 112, MargemY = 113;
+    private const int LogPixelsX = 88, LogPixelsY = 90, PhysicalWidth = 110, PhysicalHeight = 111, PhysicalOffsetX = 112, PhysicalOffsetY = 113;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct DocInfo
     {
-        public int Tamanho;
-        public string Nome;
-        public string? Saida, Tipo;
-        public int Opcoes;
+        public int CbSize;
+        public string DocName;
+        public string? Output, DataType;
+        public int FwType;
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct CabecalhoBitmap
+    private struct BitmapInfoHeader
     {
-        public int Tamanho, Largura, Altura;
-        public short Planos, Bits;
-        public int Compressao, TamanhoImagem, PorMetroX, PorMetroY, Cores, CoresImportantes;
+        public int BiSize, BiWidth, BiHeight;
+        public short BiPlanes, BiBitCount;
+        public int BiCompression, BiSizeImage, BiXPelsPerMeter, BiYPelsPerMeter, BiClrUsed, BiClrImportant;
     }
 
     [DllImport("gdi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -57,7 +57,7 @@ internal static class ImpressaoGdi
     private static extern bool SetBrushOrgEx(IntPtr dc, int x, int y, IntPtr anterior);
     [DllImport("gdi32.dll", SetLastError = true)]
     private static extern int StretchDIBits(IntPtr dc, int x, int y, int largura, int altura, int xOrigem, int yOrigem,
-        int larguraOrigem, int alturaOrigem, byte[] pixels, ref CabecalhoBitmap cabecalho, uint uso, uint operacao);
+        int larguraOrigem, int alturaOrigem, byte[] pixels, ref BitmapInfoHeader cabecalho, uint uso, uint operacao);
 
     /// <summary>Imprime uma cópia e só volta depois que o Windows aceitou o trabalho; lança exceção se falhar.</summary>
     public static void Imprimir(string fila, byte[] devMode, byte[] jpeg, string nome, CalibracaoImpressora? calibracao = null)
@@ -67,7 +67,7 @@ internal static class ImpressaoGdi
         var aberto = false;
         try
         {
-            var documento = new DocInfo { Tamanho = Marshal.SizeOf<DocInfo>(), Nome = nome };
+            var documento = new DocInfo { CbSize = Marshal.SizeOf<DocInfo>(), DocName = nome };
             Conferir(StartDoc(dc, ref documento), "começar o trabalho");
             aberto = true;
             Conferir(StartPage(dc), "começar a página");
@@ -93,8 +93,8 @@ internal static class ImpressaoGdi
     {
         BitmapSource imagem = BitmapFrame.Create(new MemoryStream(jpeg), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
         // A página do perfil em pontos da impressora; a GDI desenha a partir da margem física.
-        int dpiX = GetDeviceCaps(dc, PontosX), dpiY = GetDeviceCaps(dc, PontosY);
-        double largura = GetDeviceCaps(dc, LarguraFisica), altura = GetDeviceCaps(dc, AlturaFisica);
+        int dpiX = GetDeviceCaps(dc, LogPixelsX), dpiY = GetDeviceCaps(dc, LogPixelsY);
+        double largura = GetDeviceCaps(dc, PhysicalWidth), altura = GetDeviceCaps(dc, PhysicalHeight);
         // Foto e página em orientações diferentes: a foto gira 90°, como em MontarPagina.
         if (imagem.PixelWidth < imagem.PixelHeight != largura < altura)
             imagem = new TransformedBitmap(imagem, new RotateTransform(90));
@@ -107,11 +107,11 @@ internal static class ImpressaoGdi
         var escala = calibracao.Escala / 100.0;
         var desenhoW = Math.Min(largura, w / 300.0 * dpiX) * escala;
         var desenhoA = Math.Min(altura, h / 300.0 * dpiY) * escala;
-        var x = largura / 2 + calibracao.DeslocamentoXmm / 25.4 * dpiX - desenhoW / 2 - GetDeviceCaps(dc, MargemX);
-        var y = altura / 2 + calibracao.DeslocamentoYmm / 25.4 * dpiY - desenhoA / 2 - GetDeviceCaps(dc, MargemY);
+        var x = largura / 2 + calibracao.DeslocamentoXmm / 25.4 * dpiX - desenhoW / 2 - GetDeviceCaps(dc, PhysicalOffsetX);
+        var y = altura / 2 + calibracao.DeslocamentoYmm / 25.4 * dpiY - desenhoA / 2 - GetDeviceCaps(dc, PhysicalOffsetY);
 
         // Altura negativa: as linhas vêm de cima para baixo, como CopyPixels as entrega.
-        var cabecalho = new CabecalhoBitmap { Tamanho = Marshal.SizeOf<CabecalhoBitmap>(), Largura = w, Altura = -h, Planos = 1, Bits = 32 };
+        var cabecalho = new BitmapInfoHeader { BiSize = Marshal.SizeOf<BitmapInfoHeader>(), BiWidth = w, BiHeight = -h, BiPlanes = 1, BiBitCount = 32 };
         SetStretchBltMode(dc, 4); // HALFTONE
         SetBrushOrgEx(dc, 0, 0, IntPtr.Zero);
         if (StretchDIBits(dc, (int)Math.Round(x), (int)Math.Round(y), (int)Math.Round(desenhoW), (int)Math.Round(desenhoA),

@@ -164,8 +164,7 @@ public static class Emojis
     {
         // An unreadable sheet throws instead of falling back; the RGBA copy is what gets drawn on
         // and encoded.
-        using var dadosFolha = SKData.CreateCopy(folhaJpeg);
-        using var folha = SKBitmap.Decode(dadosFolha) ?? throw new InvalidDataException("Folha ilegível.");
+        using var folha = Imagens.Abrir(folhaJpeg) ?? throw new InvalidDataException("Folha ilegível.");
         using var bmp = folha.Copy(SKColorType.Rgba8888)
                         ?? throw new InvalidOperationException("Falha ao preparar a folha.");
         Aplicar(bmp, layout, adesivos);

@@ -67,10 +67,13 @@ public static class Imagens
     }
 
     /// <summary>Abre uma imagem qualquer em bitmap, sem redução; null se o conteúdo não é imagem.</summary>
-    public static SKBitmap? AbrirArquivo(string caminho)
+    public static SKBitmap? AbrirArquivo(string caminho) => Abrir(File.ReadAllBytes(caminho));
+
+    /// <summary>Abre uma imagem em bytes, sem redução; null se o conteúdo não é imagem.</summary>
+    public static SKBitmap? Abrir(byte[] imagem)
     {
         // Decoding through SKData gives null for unreadable bytes, where the byte[] overload throws.
-        using var dados = SKData.CreateCopy(File.ReadAllBytes(caminho));
+        using var dados = SKData.CreateCopy(imagem);
         return SKBitmap.Decode(dados);
     }
 

@@ -4,6 +4,7 @@
  * through Desenhar and re-encodes it with the source dpi. Desenhar needs only a canvas and a size,
  * so it works on any surface. Caber shrinks the band fonts until each line fits the width.
  */
+using Cabine.Core.Layout;
 using SkiaSharp;
 
 namespace Cabine.Core.Licencas;
@@ -22,8 +23,7 @@ public static class MarcaDagua
     /// <summary>Devolve o JPEG com a marca. Se não conseguir ler o original, devolve como veio.</summary>
     public static byte[] Aplicar(byte[] jpeg, int qualidade = 92)
     {
-        using var dados = SKData.CreateCopy(jpeg);
-        using var original = SKBitmap.Decode(dados);
+        using var original = Imagens.Abrir(jpeg);
         // An unreadable JPEG comes back unchanged, so the caller still has bytes to upload, only
         // without the mark.
         if (original is null) return jpeg; // fail-soft: não quebra o upload

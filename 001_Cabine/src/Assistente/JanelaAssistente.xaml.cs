@@ -346,7 +346,8 @@ public partial class JanelaAssistente : System.Windows.Window
             principal = _cfg.ConfigPrincipal.Impressora,
             secundaria = _cfg.ConfigSecundaria.Impressora,
             pronta = _cfg.ConfigPrincipal.Impressora != null || _cfg.ConfigSecundaria.Impressora != null,
-            impressasHoje = _cfg.ImpressasHoje,
+            // As in MostrarContador, a count left from an earlier day reads as 0.
+            impressasHoje = _cfg.DiaContagem == System.DateTime.Now.ToString("yyyy-MM-dd") ? _cfg.ImpressasHoje : 0,
             // Cada impressora configurada com o seu estado.
             impressoras = new object?[]
             {
@@ -493,11 +494,14 @@ public partial class JanelaAssistente : System.Windows.Window
             // Finds the Windows queue among local printers and connections by comparing FullName,
             // ignoring case, with the saved name.
             using var servidor = new System.Printing.LocalPrintServer();
-            using var fila = servidor.GetPrintQueues(new[]
+            using var filas = servidor.GetPrintQueues(new[]
             {
                 System.Printing.EnumeratedPrintQueueTypes.Local,
                 System.Printing.EnumeratedPrintQueueTypes.Connections,
-            }).FirstOrDefault(f => string.Equals(f.FullName, config.Impressora, System.StringComparison.OrdinalIgnoreCase));
+            });
+            using var fila = filas.FirstOrDefault(f => string.Equals(f.FullName, config.Impressora, System.StringComparison.OrdinalIgnoreCase));
+            // The queues that are not this printer's are released now; fila goes at the end.
+            foreach (var outra in filas) if (outra != fila) outra.Dispose();
             if (fila is null)
             {
                 System.Windows.MessageBox.Show("A impressora não está ligada ou foi removida do Windows.", "IxtaLia");

@@ -145,11 +145,17 @@ public static class BibliotecaAnimacoes
     private static List<string> TodosOsVideos(string pasta)
     {
         if (string.IsNullOrWhiteSpace(pasta) || !Directory.Exists(pasta)) return [];
-        return Directory.EnumerateFiles(pasta)
+        return Directory.EnumerateFiles(pasta, "*", Acessiveis)
             .Where(a => Extensoes.Contains(Path.GetExtension(a), StringComparer.OrdinalIgnoreCase))
             .OrderBy(OrdemNatural)
             .ToList();
     }
+
+    /// <summary>
+    /// Listings that skip a folder whose contents are denied instead of throwing, hidden and
+    /// system entries included as in a plain listing.
+    /// </summary>
+    private static readonly EnumerationOptions Acessiveis = new() { IgnoreInaccessible = true, AttributesToSkip = 0 };
 
     private const string SufixoDeitado = " deitado"; // sufixo que marca versões horizontais na mesma pasta
 
@@ -445,7 +451,7 @@ public static class BibliotecaAnimacoes
             if (Directory.Exists(pastaBiblioteca))
             {
                 // A mais recente entre a própria pasta e as subpastas, fora as de tipo de evento.
-                var local = Directory.EnumerateDirectories(pastaBiblioteca).Prepend(pastaBiblioteca)
+                var local = Directory.EnumerateDirectories(pastaBiblioteca, "*", Acessiveis).Prepend(pastaBiblioteca)
                     .Where(p => !EhPastaDeTipo(p) && PastaValida(p))
                     .OrderByDescending(Directory.GetLastWriteTimeUtc).FirstOrDefault();
                 if (local != null) return (local, false);
@@ -458,7 +464,8 @@ public static class BibliotecaAnimacoes
                 if (zip != null) return (zip, true);
                 // Candidates are each subfolder and its own subfolders, two levels deep,
                 // type-named ones excluded.
-                var subpasta = Directory.EnumerateDirectories(pasta).SelectMany(d => Directory.EnumerateDirectories(d).Prepend(d))
+                // A denied subfolder lists as empty, so the search goes on past it.
+                var subpasta = Directory.EnumerateDirectories(pasta, "*", Acessiveis).SelectMany(d => Directory.EnumerateDirectories(d, "*", Acessiveis).Prepend(d))
                     .Where(p => !EhPastaDeTipo(p) && PastaValida(p)).OrderByDescending(Directory.GetLastWriteTimeUtc).FirstOrDefault();
                 if (subpasta != null) return (subpasta, true);
             }

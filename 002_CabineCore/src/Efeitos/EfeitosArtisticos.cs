@@ -15,7 +15,7 @@ namespace Cabine.Core.Efeitos;
 public static class EfeitosArtisticos
 {
     /// <summary>Efeitos prontos sem parâmetros de estilo.</summary>
-    public static readonly EfeitoArtistico[] Disponiveis = [EfeitoArtistico.Nenhum];
+    public static readonly EfeitoArtistico[] Disponiveis = Enum.GetValues<EfeitoArtistico>();
     /// <summary>
     /// Cap on the longer side for effects other than cartoon, pencil and comics, which use 1100; a
     /// 4000×3000 photo scales by 0.4 to 1600×1200.

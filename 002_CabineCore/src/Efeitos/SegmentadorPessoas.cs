@@ -31,7 +31,7 @@ public sealed class SegmentadorPessoas : IDisposable
 
     public SegmentadorPessoas(string caminhoModelo)
     {
-        var opcoes = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        using var opcoes = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
         _sessao = new InferenceSession(caminhoModelo, opcoes);
         // Only the first declared input is fed, by its name.
         _entrada = _sessao.InputMetadata.Keys.First();

@@ -82,7 +82,8 @@ public static class NomesArquivo
         string limpo = new string(nome.Trim().Select(c => invalidos.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim().TrimEnd('.', ' ');
         // Truncating can leave new trailing dots or spaces at the end, so they are trimmed again.
         if (limpo.Length > tamanhoMaximo) limpo = limpo[..tamanhoMaximo].TrimEnd('.', ' ');
-        string[] reservados = { "CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "LPT1", "LPT2", "LPT3" };
+        string[] reservados = { "CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "COM5", "COM6", "COM7", "COM8", "COM9",
+            "LPT1", "LPT2", "LPT3", "LPT4", "LPT5", "LPT6", "LPT7", "LPT8", "LPT9" };
         // An empty result or a reserved device name gets a prefix: "" becomes "_" and "con"
         // becomes "_con".
         if (limpo.Length == 0 || reservados.Contains(limpo.ToUpperInvariant())) limpo = "_" + limpo;

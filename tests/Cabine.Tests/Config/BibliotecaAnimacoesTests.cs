@@ -43,6 +43,21 @@ public class BibliotecaAnimacoesTests
         Assert.True(BibliotecaAnimacoes.SoPastasDeTipo(pasta["servico"]));
     }
 
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public void UmaSubpastaSemPermissaoNaoParaAProcura()
+    {
+        // Só quem não é root vê a pasta negada.
+        using var pasta = new PastaTemporaria();
+        var (negada, boa) = (pasta["procura/negada"], pasta["procura/boa"]);
+        Directory.CreateDirectory(negada);
+        Directory.CreateDirectory(boa);
+        File.WriteAllText(Path.Combine(boa, "a (1).mp4"), "");
+        File.WriteAllText(Path.Combine(boa, "b (1).mp4"), "");
+        File.SetUnixFileMode(negada, UnixFileMode.None);
+        try { Assert.Equal((boa, true), BibliotecaAnimacoes.Localizar(pasta["nada"], [pasta["procura"]])); }
+        finally { File.SetUnixFileMode(negada, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute); }
+    }
+
     [Fact]
     public void ChaveJuntaAsLetrasDoMesmoEfeitoEDesligarRespeitaOMinimo()
     {

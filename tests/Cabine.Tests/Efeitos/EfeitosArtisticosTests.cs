@@ -19,5 +19,6 @@ public class EfeitosArtisticosTests
         Assert.Equal((64, 48), (saida.Width, saida.Height));
         Assert.True(Figura.Diferenca(foto, saida, new SKRectI(0, 0, 64, 48)) > 3);
         Assert.Equal(nome, EfeitosArtisticos.Nome(efeito));
+        Assert.Equal(efeito, EfeitosArtisticos.Valido(efeito));
     }
 }

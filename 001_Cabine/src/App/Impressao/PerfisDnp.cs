@@ -231,7 +231,7 @@ internal static class PerfisDnp
 
         try
         {
-            using var conversor = new PrintTicketConverter(fila.Name, PrintTicketConverter.MaxPrintSchemaVersion);
+            using var conversor = new PrintTicketConverter(fila.FullName, PrintTicketConverter.MaxPrintSchemaVersion);
             var bruto = conversor.ConvertPrintTicketToDevMode(
                 fila.UserPrintTicket ?? fila.DefaultPrintTicket, BaseDevModeType.UserDefault);
             if (bruto.Length < 72) return null;
@@ -256,7 +256,7 @@ internal static class PerfisDnp
             catch (FormatException) { /* guardado inválido: parte do padrão */ }
         }
 
-        using var conversor = new PrintTicketConverter(fila.Name, PrintTicketConverter.MaxPrintSchemaVersion);
+        using var conversor = new PrintTicketConverter(fila.FullName, PrintTicketConverter.MaxPrintSchemaVersion);
         return conversor.ConvertPrintTicketToDevMode(ServicoImpressao.CriarTicket(fila, tirinha), BaseDevModeType.UserDefault);
     }
 
@@ -266,7 +266,7 @@ internal static class PerfisDnp
         if (string.IsNullOrWhiteSpace(guardada)) return null;
         try
         {
-            using var conversor = new PrintTicketConverter(fila.Name, PrintTicketConverter.MaxPrintSchemaVersion);
+            using var conversor = new PrintTicketConverter(fila.FullName, PrintTicketConverter.MaxPrintSchemaVersion);
             return conversor.ConvertDevModeToPrintTicket(Convert.FromBase64String(guardada));
         }
         catch (Exception ex)

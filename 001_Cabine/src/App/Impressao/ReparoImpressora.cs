@@ -205,20 +205,23 @@ internal sealed class ReparoImpressora
     /// <summary>
     /// Reads PRINTER_INFO_2 and clears only the offline bit, leaving the other attributes as they
     /// were, then writes level 2 back through the same handle. A false result from SetPrinter
-    /// becomes an exception, so Tentar logs it.
+    /// becomes an exception, with the error read before the printer is closed, so Tentar logs it.
     /// </summary>
     private static void DesmarcarOffline(string nome)
     {
+        var erro = 0;
         if (!ComInfo2(nome, PrinterAccessAdminister, (handle, buffer) =>
         {
             var atributos = (uint)Marshal.ReadInt32(buffer, DeslocamentoAtributos);
             Marshal.WriteInt32(buffer, DeslocamentoAtributos, (int)(atributos & ~AtributoTrabalharOffline));
             // SECURITY DESCRIPTOR nulo: o SetPrinter não mexe nas permissões.
             Marshal.WriteIntPtr(buffer, DeslocamentoSeguranca, IntPtr.Zero);
-            return SetPrinter(handle, 2, buffer, 0);
+            var gravou = SetPrinter(handle, 2, buffer, 0);
+            erro = Marshal.GetLastWin32Error();
+            return gravou;
         }))
             throw new InvalidOperationException(
-                $"O Windows recusou (erro {Marshal.GetLastWin32Error()}).");
+                $"O Windows recusou (erro {erro}).");
     }
 
     /// <summary>

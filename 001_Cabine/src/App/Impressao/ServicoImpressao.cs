@@ -129,8 +129,10 @@ public sealed class ServicoImpressao : IDisposable
 
     public void Enfileirar(TrabalhoImpressao trabalho)
     {
-        // Jobs added after Dispose has started are dropped without an error.
-        if (!_fila.IsAddingCompleted) _fila.Add(trabalho);
+        // Jobs added after Dispose has started are dropped without an error, also when Dispose
+        // completes the queue between the check and the Add.
+        if (!_fila.IsAddingCompleted)
+            try { _fila.Add(trabalho); } catch (InvalidOperationException) { }
     }
 
     /// <summary>Nomes das impressoras instaladas nesta máquina.</summary>
@@ -141,9 +143,9 @@ public sealed class ServicoImpressao : IDisposable
             // Lists local and connected queues sorted by full name. Any spooler error gives an
             // empty list with a logged warning, so callers never see an exception.
             using var servidor = new LocalPrintServer();
-            return servidor
-                .GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                .Select(f => f.FullName)
+            using var filas = servidor.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            return filas
+                .Select(f => { using (f) return f.FullName; })
                 .OrderBy(n => n)
                 .ToList();
         }
@@ -918,7 +920,7 @@ public sealed class ServicoImpressao : IDisposable
             // Otherwise the built strip ticket is converted to a DevMode and AjustarCorteDnp
             // reports whether the cut block is there. Any exception, for example a conversion the
             // driver rejects, counts as no automatic cut.
-            using var converter = new PrintTicketConverter(fila.Name, PrintTicketConverter.MaxPrintSchemaVersion);
+            using var converter = new PrintTicketConverter(fila.FullName, PrintTicketConverter.MaxPrintSchemaVersion);
             PerfisDnp.AjustarCorteDnp(converter.ConvertPrintTicketToDevMode(CriarTicket(fila, true), BaseDevModeType.UserDefault),
                 true, out var temBloco);
             if (temBloco) DnpComBloco[chave] = true;
@@ -1087,7 +1089,7 @@ public sealed class ServicoImpressao : IDisposable
 
         try
         {
-            using var converter = new PrintTicketConverter(fila.Name, PrintTicketConverter.MaxPrintSchemaVersion);
+            using var converter = new PrintTicketConverter(fila.FullName, PrintTicketConverter.MaxPrintSchemaVersion);
             // Built from the same ticket the XPS path would use, on top of the user default
             // DevMode.
             var devMode = converter.ConvertPrintTicketToDevMode(CriarTicket(fila, corteDuasPolegadas), BaseDevModeType.UserDefault);

@@ -134,7 +134,7 @@ internal static class StatusDnp
             }
 
             var lista = new byte[8192];
-            var total = fnPortas(lista, 8);
+            var total = fnPortas(lista, lista.Length);
             Log.Info($"DNP: GetPrinterPortNum = {total}; início da lista: "
                 + BitConverter.ToString(lista, 0, 48));
 
@@ -217,8 +217,9 @@ internal static class StatusDnp
                 .ToList() ?? [];
 
             // Com mais de uma DNP lida não se sabe qual é a da cabine: usa-se a
-            // contagem do programa.
-            var impressoras = leituras.Select(l => l.Serie ?? $"porta {l.Porta}").Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            // contagem do programa. Série não lida (o "(retorno N)" de Texto) conta pela porta.
+            var impressoras = leituras.Select(l => l.Serie is { } s && !s.StartsWith("(retorno", StringComparison.Ordinal) ? s : $"porta {l.Porta}")
+                .Distinct(StringComparer.OrdinalIgnoreCase).Count();
             if (impressoras > 1)
             {
                 Log.Info($"DNP: {impressoras} impressoras DNP com leitura de papel "

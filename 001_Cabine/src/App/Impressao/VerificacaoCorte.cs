@@ -37,6 +37,7 @@ internal static class VerificacaoCorte
         if (offline == null)
         {
             anotar("Nenhuma cópia da DNP marcada offline: verificação cancelada para não imprimir.");
+            foreach (var f in filas) f.Dispose();
             return Salvar(pasta, linhas);
         }
         anotar($"Fila usada (offline, não imprime): {offline.FullName}, porta {offline.QueuePort?.Name}, XPS nativo: {offline.IsXpsDevice}.");
@@ -67,6 +68,7 @@ internal static class VerificacaoCorte
         if (diferencas.Count == 0)
         {
             anotar("O driver não muda nada no DEVMODE com o corte: não dá para conferir por aqui.");
+            foreach (var f in filas) f.Dispose();
             return Salvar(pasta, linhas);
         }
 
@@ -187,9 +189,10 @@ internal static class VerificacaoCorte
                 int at = bytes.AsSpan().LastIndexOf(chave);
                 if (at >= 0)
                 {
-                    var opts = sld.GetString(bytes, at + 836, Math.Min(400, bytes.Length - at - 836)).Replace('\0', '|');
+                    // Nothing follows a name that ends less than 836 bytes before the end: the list is empty.
+                    var opts = at + 836 <= bytes.Length ? sld.GetString(bytes, at + 836, Math.Min(400, bytes.Length - at - 836)).Replace('\0', '|') : "";
                     anotar($"{arquivo}: lista de opções no trabalho: " + (opts.Contains("CUT", StringComparison.Ordinal) ? opts[..Math.Min(opts.Length, 400)] : "VAZIA"));
-                    anotar($"{arquivo}: marcação do formulário (byte 74) = 0x{bytes[at + 74]:X2}.");
+                    if (at + 74 < bytes.Length) anotar($"{arquivo}: marcação do formulário (byte 74) = 0x{bytes[at + 74]:X2}.");
                 }
                 for (int p = 0; p + chave.Length < bytes.Length; p++)
                     if (bytes.AsSpan(p, chave.Length).SequenceEqual(chave) && p + 72 < bytes.Length)

@@ -346,8 +346,7 @@ public partial class JanelaAssistente : System.Windows.Window
             principal = _cfg.ConfigPrincipal.Impressora,
             secundaria = _cfg.ConfigSecundaria.Impressora,
             pronta = _cfg.ConfigPrincipal.Impressora != null || _cfg.ConfigSecundaria.Impressora != null,
-            // As in MostrarContador, a count left from an earlier day reads as 0.
-            impressasHoje = _cfg.DiaContagem == System.DateTime.Now.ToString("yyyy-MM-dd") ? _cfg.ImpressasHoje : 0,
+            impressasHoje = ImpressasDeHoje,
             // Cada impressora configurada com o seu estado.
             impressoras = new object?[]
             {
@@ -534,11 +533,16 @@ public partial class JanelaAssistente : System.Windows.Window
         MostrarContador();
     }
 
+    /// <summary>
+    /// The today count holds only if DiaContagem is today's date as yyyy-MM-dd, so a count left
+    /// from an earlier day reads as 0 without being written. The window and /status both show it.
+    /// </summary>
+    private int ImpressasDeHoje =>
+        _cfg.DiaContagem == System.DateTime.Now.ToString("yyyy-MM-dd") ? _cfg.ImpressasHoje : 0;
+
     private void MostrarContador()
     {
-        // The today count is shown only if DiaContagem is today's date as yyyy-MM-dd, so a count
-        // left from an earlier day shows 0 without being written.
-        var hoje = _cfg.DiaContagem == System.DateTime.Now.ToString("yyyy-MM-dd") ? _cfg.ImpressasHoje : 0;
+        var hoje = ImpressasDeHoje;
         TxtHoje.Text = hoje.ToString("N0");
         TxtTotal.Text = _cfg.TotalImpressas.ToString("N0");
     }

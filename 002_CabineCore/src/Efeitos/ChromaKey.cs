@@ -65,12 +65,12 @@ public static class ChromaKey
         {
             // The picture is opened only for a non-blank path to an existing file; otherwise the
             // neutral gradient is used.
-            using var sujeito = !string.IsNullOrWhiteSpace(imagemFundo) && File.Exists(imagemFundo!)
-                ? Cabine.Core.Layout.Imagens.AbrirArquivo(imagemFundo!) : null;
+            using var imagem = !string.IsNullOrWhiteSpace(imagemFundo) && File.Exists(imagemFundo!)
+                ? Layout.Imagens.AbrirArquivo(imagemFundo!) : null;
             // Both branches are asked for the photo's width and height, which is what Aplicar's
             // size check requires.
-            using var fundo = sujeito is not null
-                ? ProcessadorFoto.Cobrir(sujeito, foto.Width, foto.Height)
+            using var fundo = imagem is not null
+                ? ProcessadorFoto.Cobrir(imagem, foto.Width, foto.Height)
                 : FundoNeutro(foto.Width, foto.Height);
             float[]? pessoasIa = null;
             if (opcoes.LimparComIa && ia is not null)
@@ -117,18 +117,18 @@ public static class ChromaKey
         // The radius grows with the longest side: 1920×1080 gives 9, a window of up to 19×19 = 361
         // pixels; at edges the window is cut but always holds the centre, so n is never 0.
         var raio = Math.Max(2, Math.Max(foto.Width, foto.Height) / 200);
-        long soma_r = 0, soma_g = 0, soma_b = 0;
+        long somaR = 0, somaG = 0, somaB = 0;
         int n = 0;
         for (var j = Math.Max(0, cy - raio); j <= Math.Min(foto.Height - 1, cy + raio); j++)
             for (var i = Math.Max(0, cx - raio); i <= Math.Min(foto.Width - 1, cx + raio); i++)
             {
                 var c = foto.GetPixel(i, j);
-                soma_r += c.Red; soma_g += c.Green; soma_b += c.Blue;
+                somaR += c.Red; somaG += c.Green; somaB += c.Blue;
                 n++;
             }
         // Integer division truncates each average; each is at most 255, so X2 always gives exactly
         // two uppercase hex digits.
-        return $"#{soma_r / n:X2}{soma_g / n:X2}{soma_b / n:X2}";
+        return $"#{somaR / n:X2}{somaG / n:X2}{somaB / n:X2}";
     }
 
     /// <summary>Se a cor escolhida valida como o fundo verde — saturada o bastante para existir,
@@ -231,12 +231,12 @@ public static class ChromaKey
 
         var sensibilidade = Math.Clamp(o.Sensibilidade, 0, 100) / 100f;
         var suavidade = Math.Clamp(o.Suavidade, 0, 100) / 100f;
-        var raio = Math.Max(w, h);
+        var lado = Math.Max(w, h);
         // The cell and neighbourhood sizes scale with the longest side: 4000 px gives 17-pixel
         // cells and raioHist round(6.67) = 7.
-        int celula = Math.Max(4, raio / 225);
+        int celula = Math.Max(4, lado / 225);
         var recorte = new Recorte { Canal = canal };
-        var raioHist = Math.Max(1, (int)Math.Round(raio / 600f));
+        var raioHist = Math.Max(1, (int)Math.Round(lado / 600f));
         // Placa writes TelaR/G/B into recorte from the marked pixels; Alfa needs them before it
         // runs.
         Placa(p, excesso, marca, celula, recorte);
@@ -246,7 +246,7 @@ public static class ChromaKey
         recorte.Alfa = Alfa(recorte, excesso, sensibilidade, suavidade, w, h, raioHist, rapido: true);
         // With a 4000 px side this blurs the quick matte with sigma 8; any mark where it reaches
         // 0.02 is dropped, so spill beside the subject no longer tints the second plate.
-        var corpoInteiro = Borrar(recorte.Alfa, w, h, Math.Max(1.5f, raio / 500f));
+        var corpoInteiro = Borrar(recorte.Alfa, w, h, Math.Max(1.5f, lado / 500f));
         for (var i = 0; i < n; i++)
             marca[i] = marca[i] && corpoInteiro[i] < 0.02f;
 
@@ -262,9 +262,9 @@ public static class ChromaKey
         // A mask of any other length is ignored.
         if (pessoasIa is not null && pessoasIa.Length == n)
         {
-            // The mask is widened with sigma raio/160 (25 for 4000 px); the factor is 0 at support
+            // The mask is widened with sigma lado/160 (25 for 4000 px); the factor is 0 at support
             // 0.05 or less and 1 from 0.20, so 0.125 halves the alpha.
-            var suporte = Borrar(pessoasIa, w, h, raio / 160f);
+            var suporte = Borrar(pessoasIa, w, h, lado / 160f);
             for (var i = 0; i < n; i++)
                 recorte.Alfa[i] *= Math.Clamp((suporte[i] - 0.05f) / 0.15f, 0f, 1f);
         }
@@ -306,20 +306,20 @@ public static class ChromaKey
         }
         // These are the blurred minimum and maximum of s01 over a square of the given radius
         // around each pixel.
-        var tela01 = Borrar(Vizinhanca(s01, w, h, raio, maximo: false), w, h, raio * 0.7f);
-        var show01 = Borrar(Vizinhanca(s01, w, h, raio, maximo: true), w, h, raio * 0.7f);
+        var minimo01 = Borrar(Vizinhanca(s01, w, h, raio, maximo: false), w, h, raio * 0.7f);
+        var maximo01 = Borrar(Vizinhanca(s01, w, h, raio, maximo: true), w, h, raio * 0.7f);
         var alfa = new float[s.Length];
         for (var i = 0; i < s.Length; i++)
         {
             // The denominator is never below 0.25 because the base is never above piso. When the
             // neighbourhood minimum is lower, say 0.05, the same s01 of 0.6 gives 0.2 / 0.75 ≈
             // 0.27 instead of 0.44.
-            var eu = Math.Clamp((limite - s01[i]) / (limite - Math.Min(piso, tela01[i])), 0f, 1f);
+            var rampa = Math.Clamp((limite - s01[i]) / (limite - Math.Min(piso, minimo01[i])), 0f, 1f);
             // This is 1 when even the neighbourhood maximum is 0.15 below the floor and 0 once it
             // reaches the floor.
-            var aquemDoLimite = Math.Clamp((piso - show01[i]) / 0.15f, 0f, 1f);
-            // This form never lowers eu; it only pushes pixels with no screen nearby towards 1.
-            alfa[i] = eu + (1f - eu) * aquemDoLimite;
+            var aquemDoLimite = Math.Clamp((piso - maximo01[i]) / 0.15f, 0f, 1f);
+            // This form never lowers rampa; it only pushes pixels with no screen nearby towards 1.
+            alfa[i] = rampa + (1f - rampa) * aquemDoLimite;
         }
         return alfa;
     }
@@ -532,21 +532,21 @@ public static class ChromaKey
         // Escalas do borrão maior ao menor; a última (0) usa o pedaço sozinho.
         var lado = Math.Max(gw, gh);
         // Radii are in cells: a 236-cell side gives about 39.3, 11.8, 3, 1 and 0.
-        var paraCor = new[] { lado / 6f, lado / 20f, 3f, 1f, 0f };
-        foreach (var raioCor in paraCor)
+        var raios = new[] { lado / 6f, lado / 20f, 3f, 1f, 0f };
+        foreach (var raioCor in raios)
         {
             var borraR = EfeitosArtisticos.Borrar(somaR, gw, gh, raioCor);
             var borraG = EfeitosArtisticos.Borrar(somaG, gw, gh, raioCor);
             var borraB = EfeitosArtisticos.Borrar(somaB, gw, gh, raioCor);
             var borraW = EfeitosArtisticos.Borrar(somaW, gw, gh, raioCor);
-            var borraPrporcao = EfeitosArtisticos.Borrar(proporcao, gw, gh, raioCor);
+            var borraProporcao = EfeitosArtisticos.Borrar(proporcao, gw, gh, raioCor);
             for (var k = 0; k < gn; k++)
             {
                 // Cells with no screen weight within reach keep the estimate from the coarser
                 // scale.
                 if (borraW[k] <= 1e-6f) continue;
                 // Quanto mais pedaços com tela em volta, mais a escala atual manda.
-                var bm = Math.Clamp((borraPrporcao[k] - 0.05f) / 0.35f, 0f, 1f);
+                var bm = Math.Clamp((borraProporcao[k] - 0.05f) / 0.35f, 0f, 1f);
                 gr[k] += (borraR[k] / borraW[k] - gr[k]) * bm;
                 gg[k] += (borraG[k] / borraW[k] - gg[k]) * bm;
                 gb[k] += (borraB[k] / borraW[k] - gb[k]) * bm;
@@ -596,11 +596,11 @@ public static class ChromaKey
     private static void Compor(Pixels p, Pixels b, Recorte r, OpcoesTelaVerde o)
     {
         var w = p.W; var h = p.H; var n = w * h;
-        var raio = Math.Max(w, h);
+        var lado = Math.Max(w, h);
         var alfa = r.Alfa;
         // A 4000 px side gives sigma ≈ 2.86; below 700 px sigma is under 0.5 and Borrar returns an
         // unblurred copy.
-        var escala = raio / 1400f;
+        var escala = lado / 1400f;
         // Um leve borrão no fundo novo, proporcional ao tamanho da foto.
         b.R = Borrar(b.R, w, h, escala);
         b.G = Borrar(b.G, w, h, escala);
@@ -612,16 +612,16 @@ public static class ChromaKey
         for (var i = 0; i < n; i++) knockout[i] = 1f - alfa[i];
         // With a 4000 px side these sigmas are about 13 for the knockout and 33 for the background
         // tint.
-        var preview = Borrar(knockout, w, h, raio / 300f);
-        var br = Borrar(b.R, w, h, raio / 120f);
-        var bg = Borrar(b.G, w, h, raio / 120f);
-        var bb = Borrar(b.B, w, h, raio / 120f);
+        var telaEmVolta = Borrar(knockout, w, h, lado / 300f);
+        var br = Borrar(b.R, w, h, lado / 120f);
+        var bg = Borrar(b.G, w, h, lado / 120f);
+        var bb = Borrar(b.B, w, h, lado / 120f);
 
         var s = r.Canal;
-        var fora = new[] { r.TelaR, r.TelaG, r.TelaB };
+        var placa = new[] { r.TelaR, r.TelaG, r.TelaB };
         var cam = new[] { p.R, p.G, p.B };
         var fund = new[] { b.R, b.G, b.B };
-        var interno = new[] { br, bg, bb };
+        var fundoBorrado = new[] { br, bg, bb };
         var cor = new float[3];
 
         for (var i = 0; i < n; i++)
@@ -640,7 +640,7 @@ public static class ChromaKey
             for (var c = 0; c < 3; c++)
             {
                 // A cor real do sujeito, se o pixel fosse mesmo todo sujeito (despreza a tela).
-                var corRealDessePixel = (cam[c][i] - ca * fora[c][i]) / acobertamento;
+                var corRealDessePixel = (cam[c][i] - ca * placa[c][i]) / acobertamento;
                 // Example: alpha 0.5, photo green 150, plate green 200 gives (150 − 100)/0.5 =
                 // 100. vazou keeps the largest distance any channel falls outside 0–255.
                 vazou = Math.Max(vazou, Math.Max(corRealDessePixel - 255f, -corRealDessePixel));
@@ -662,21 +662,21 @@ public static class ChromaKey
                 var hi = Math.Max(o1, o2);
                 var lo = (o1 + o2) * 0.5f;
                 // The correction is at full strength once the blurred knockout reaches 0.4.
-                var emBorda = Math.Clamp(preview[i] * 2.5f, 0f, 1f);
-                var talvez = hi - (hi - lo) * 0.6f * emBorda;
-                var excesso = cor[s] - talvez;
+                var emBorda = Math.Clamp(telaEmVolta[i] * 2.5f, 0f, 1f);
+                var teto = hi - (hi - lo) * 0.6f * emBorda;
+                var excesso = cor[s] - teto;
                 // Example: other channels 100 and 60 give hi 100 and lo 80; at full edge the cap
                 // is 88, so a screen channel of 150 becomes 88 and all three channels gain 21.7.
                 if (excesso > 0f)
                 {
-                    cor[s] = talvez;
+                    cor[s] = teto;
                     float sobe = excesso * 0.35f;
                     for (var c = 0; c < 3; c++) cor[c] = Math.Min(255f, cor[c] + sobe);
                 }
             }
 
             // Mistura com o fundo novo e, na borda, um toque do fundo borrado.
-            var defeito = Math.Clamp(preview[i] * 1.6f, 0f, 1f) * 0.16f * acobertamento;
+            var toque = Math.Clamp(telaEmVolta[i] * 1.6f, 0f, 1f) * 0.16f * acobertamento;
             // The tint is at most 0.16 and scales with alpha; well inside the subject the blurred
             // knockout is near 0, so it vanishes.
             for (var c = 0; c < 3; c++)
@@ -684,7 +684,7 @@ public static class ChromaKey
                 var porCor = acobertamento * cor[c] + ca * fund[c][i];
                 // The result goes straight into the photo's channel arrays, which Aplicar later
                 // writes back.
-                cam[c][i] = porCor + (interno[c][i] - porCor) * defeito;
+                cam[c][i] = porCor + (fundoBorrado[c][i] - porCor) * toque;
             }
         }
     }

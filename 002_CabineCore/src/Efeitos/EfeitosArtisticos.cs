@@ -279,8 +279,8 @@ public static class EfeitosArtisticos
             var distancia = MathF.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy)) / raio;
             l *= 1 - 0.45f * distancia * distancia;
             // Adds grain of at most ±7 levels.
-            var contraste = l * 255 + (Ruido(i) - 0.5f) * 14f;
-            img.Definir(i, contraste, contraste, contraste);
+            var tom = l * 255 + (Ruido(i) - 0.5f) * 14f;
+            img.Definir(i, tom, tom, tom);
         }
     }
 
@@ -454,8 +454,8 @@ public static class EfeitosArtisticos
         var intL = new long[intR.Length];
         var intQ = new long[intR.Length];
         // Sums the half-open rectangle [x0,x1)×[y0,y1) with four lookups.
-        long Soma(long[] isE, int x0, int y0, int x1, int y1)
-            => isE[y1 * pitch + x1] - isE[y0 * pitch + x1] - isE[y1 * pitch + x0] + isE[y0 * pitch + x0];
+        long Soma(long[] integral, int x0, int y0, int x1, int y1)
+            => integral[y1 * pitch + x1] - integral[y0 * pitch + x1] - integral[y1 * pitch + x0] + integral[y0 * pitch + x0];
         for (var y = 0; y < altura; y++)
         {
             long linhaR = 0, linhaG = 0, linhaB = 0, linhaL = 0, linhaQ = 0;
@@ -468,13 +468,13 @@ public static class EfeitosArtisticos
                 var l = (long)img.Luminancia(i);
                 linhaR += (long)img.R[i]; linhaG += (long)img.G[i]; linhaB += (long)img.B[i];
                 linhaL += l; linhaQ += l * l;
-                var acima = (y + 1) * pitch + (x + 1);
+                var celula = (y + 1) * pitch + (x + 1);
                 // Each cell is the running row sum plus the cell directly above.
-                intR[acima] = intR[acima - pitch] + linhaR;
-                intG[acima] = intG[acima - pitch] + linhaG;
-                intB[acima] = intB[acima - pitch] + linhaB;
-                intL[acima] = intL[acima - pitch] + linhaL;
-                intQ[acima] = intQ[acima - pitch] + linhaQ;
+                intR[celula] = intR[celula - pitch] + linhaR;
+                intG[celula] = intG[celula - pitch] + linhaG;
+                intB[celula] = intB[celula - pitch] + linhaB;
+                intL[celula] = intL[celula - pitch] + linhaL;
+                intQ[celula] = intQ[celula - pitch] + linhaQ;
             }
         }
         var outR = new float[img.R.Length];

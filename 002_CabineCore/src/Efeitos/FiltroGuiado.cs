@@ -33,11 +33,11 @@ internal static class FiltroGuiado
         }
         // Coefficients are averaged over every window covering a pixel, then bilinearly enlarged
         // to full size.
-        var meanA = Ampliar(Caixa(a, ws, hs, r), ws, hs, w, h);
-        var meanB = Ampliar(Caixa(b, ws, hs, r), ws, hs, w, h);
+        var mediaA = Ampliar(Caixa(a, ws, hs, r), ws, hs, w, h);
+        var mediaB = Ampliar(Caixa(b, ws, hs, r), ws, hs, w, h);
         var saida = new float[w * h];
         for (var i = 0; i < saida.Length; i++)
-            saida[i] = Math.Clamp(meanA[i] * guia[i] / 255 + meanB[i], 0, 1);
+            saida[i] = Math.Clamp(mediaA[i] * guia[i] / 255 + mediaB[i], 0, 1);
         return saida;
     }
 
@@ -92,8 +92,8 @@ internal static class FiltroGuiado
             {
                 var entrada = x + r;
                 if (entrada >= 0 && entrada <= w - 1) soma += o[baseY + entrada];
-                var saida1 = x - r - 1;
-                if (saida1 >= 0) soma -= o[baseY + saida1];
+                var sai = x - r - 1;
+                if (sai >= 0) soma -= o[baseY + sai];
                 if (x >= 0)
                 {
                     var count = Math.Min(w - 1, x + r) - Math.Max(0, x - r) + 1;
@@ -108,8 +108,8 @@ internal static class FiltroGuiado
             {
                 var entrada = y + r;
                 if (entrada >= 0 && entrada <= h - 1) soma += horizontal[entrada * w + x];
-                var saida1 = y - r - 1;
-                if (saida1 >= 0) soma -= horizontal[saida1 * w + x];
+                var sai = y - r - 1;
+                if (sai >= 0) soma -= horizontal[sai * w + x];
                 if (y >= 0)
                 {
                     var count = Math.Min(h - 1, y + r) - Math.Max(0, y - r) + 1;

@@ -253,7 +253,7 @@ public static class ProcessadorFoto
     /// With pessoa true, only pixels whose mask is above 0.6 count. With false, the mask is
     /// ignored.
     /// </summary>
-    private static (float[] mean, float[] variance) Estatisticas(Pixels img, float[] m, bool pessoa)
+    private static (float[] media, float[] desvio) Estatisticas(Pixels img, float[] m, bool pessoa)
     {
         var sum = new double[3];
         var square = new double[3];
@@ -271,17 +271,17 @@ public static class ProcessadorFoto
             square[1] += img.G[i] * img.G[i];
             square[2] += img.B[i] * img.B[i];
         }
-        var mean = new float[3];
-        var variance = new float[3];
+        var media = new float[3];
+        var desvio = new float[3];
         for (int c = 0; c < 3; c++)
         {
             double mu = n > 0 ? sum[c] / n : 128;
-            mean[c] = (float)mu;
+            media[c] = (float)mu;
             // The second value is a square root, so it is the standard deviation, floored at 1.
             // With no counted pixels the mean is 128 and the deviation 1.
-            variance[c] = (float)Math.Sqrt(Math.Max(1, (n > 0 ? square[c] / n : 0) - mu * mu));
+            desvio[c] = (float)Math.Sqrt(Math.Max(1, (n > 0 ? square[c] / n : 0) - mu * mu));
         }
-        return (mean, variance);
+        return (media, desvio);
     }
 
     /// <summary>Mistura a foto com o fundo na proporção da máscara.</summary>

@@ -106,12 +106,12 @@ public sealed class SegmentadorPessoas : IDisposable
         if (perfil.Length > lado * lado)
             perfil = perfil[..(lado * lado)];
         // The enlarged mask holds one value per photo pixel, as the callers index it.
-        float[] low = AmpliarMascara(perfil, lado, lado, foto.Width, foto.Height, _birefnet);
-        if (_birefnet) return low;   // o BiRefNet já traz máscara fina
+        float[] ampliada = AmpliarMascara(perfil, lado, lado, foto.Width, foto.Height, _birefnet);
+        if (_birefnet) return ampliada;   // o BiRefNet já traz máscara fina
         float[] guia = EfeitosArtisticos.Cinza(Pixels.De(foto));
         // The guide radius is at least 4; a 1800-pixel side gives 7.
         int raio = Math.Max(4, Math.Max(foto.Width, foto.Height) / 250);
-        float[] m = FiltroGuiado.Aplicar(low, guia, foto.Width, foto.Height, raio, 0.002f);
+        float[] m = FiltroGuiado.Aplicar(ampliada, guia, foto.Width, foto.Height, raio, 0.002f);
         for (int i = 0; i < m.Length; i++)
         {
             float v = m[i];
@@ -160,16 +160,16 @@ public sealed class SegmentadorPessoas : IDisposable
             return bruto;
         }
         // 1) Alisa a borda.
-        float[] fino1 = EfeitosArtisticos.Borrar(bruto, largura, altura, Math.Max(largura, altura) / 1200f);
+        float[] alisada = EfeitosArtisticos.Borrar(bruto, largura, altura, Math.Max(largura, altura) / 1200f);
         // 2) Suaviza o matte com uma curva S.
-        for (int i = 0; i < fino1.Length; i++)
+        for (int i = 0; i < alisada.Length; i++)
         {
             // This smoothstep over 0.25 to 0.75 maps values below 0.25 to 0 and above 0.75 to 1,
             // while 0.5 stays 0.5.
-            float v = Math.Clamp((fino1[i] - 0.25f) / 0.5f, 0f, 1f);
-            fino1[i] = v * v * (3f - 2f * v);
+            float v = Math.Clamp((alisada[i] - 0.25f) / 0.5f, 0f, 1f);
+            alisada[i] = v * v * (3f - 2f * v);
         }
-        return fino1;
+        return alisada;
     }
 
     /// <summary>

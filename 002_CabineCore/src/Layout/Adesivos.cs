@@ -170,7 +170,7 @@ public static class Emojis
         Aplicar(bmp, layout, adesivos);
         // The copy is cut from the bitmap after the stickers are drawn, so it carries them too;
         // the sheet is encoded at quality 95 and the copy at 90, both at 300 dpi.
-        using var pb = Montador.RecortarUmaCopia(bmp, layout);
-        return (Imagens.ParaJpeg(bmp, 95, 300), Imagens.ParaJpeg(pb, 90, 300));
+        using var copia = Montador.RecortarUmaCopia(bmp, layout);
+        return (Imagens.ParaJpeg(bmp, 95, Formatos.Dpi), Imagens.ParaJpeg(copia, 90, Formatos.Dpi));
     }
 }

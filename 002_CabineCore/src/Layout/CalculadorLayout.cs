@@ -97,6 +97,6 @@ public static class CalculadorLayout
         var fotosPorSessao = poses is not null && poses.Count == buracos.Count ? poses.Max() : buracos.Count;
 
         // DPI efetivo: cada pixel 10x15 (300 dpi) virou 'escala' pixels na folha
-        return new LayoutFolha(formato, larguraFolha, alturaFolha, areas, fotos, fotosPorSessao, 300.0 / escala, qrsPos);
+        return new LayoutFolha(formato, larguraFolha, alturaFolha, areas, fotos, fotosPorSessao, Formatos.Dpi / escala, qrsPos);
     }
 }

@@ -41,10 +41,10 @@ public static class DetectorBuracos
     {
         int w = arte.Width;
         int h = arte.Height;
-        // v marks pixels already pushed; because a pixel is marked when pushed, each one is pushed
+        // visitado marks pixels already pushed; because a pixel is marked when pushed, each one is pushed
         // at most once, so a stack of w*h entries can't overflow.
-        var c = MascaraTransparente(arte);
-        var v = new bool[w * h];
+        var mascara = MascaraTransparente(arte);
+        var visitado = new bool[w * h];
         var pilha = new int[w * h];
 
         // Limites da caixa, recortados à imagem.
@@ -69,13 +69,13 @@ public static class DetectorBuracos
                 int start = rowOffset + x;
                 // Skipping visited pixels keeps a region hit by several samples from being walked
                 // again.
-                if (v[start] || !c[start]) continue;
+                if (visitado[start] || !mascara[start]) continue;
 
                 // Percorre esta região transparente e amplia o bounding.
                 achou = true;
                 int top = 0;
                 pilha[top++] = start;
-                v[start] = true;
+                visitado[start] = true;
 
                 while (top > 0)
                 {
@@ -95,10 +95,10 @@ public static class DetectorBuracos
                     int up = py > 0 ? p - w : -1;
                     int down = py < h - 1 ? p + w : -1;
 
-                    if (left >= 0 && !v[left] && c[left]) { v[left] = true; pilha[top++] = left; }
-                    if (right >= 0 && !v[right] && c[right]) { v[right] = true; pilha[top++] = right; }
-                    if (up >= 0 && !v[up] && c[up]) { v[up] = true; pilha[top++] = up; }
-                    if (down >= 0 && !v[down] && c[down]) { v[down] = true; pilha[top++] = down; }
+                    if (left >= 0 && !visitado[left] && mascara[left]) { visitado[left] = true; pilha[top++] = left; }
+                    if (right >= 0 && !visitado[right] && mascara[right]) { visitado[right] = true; pilha[top++] = right; }
+                    if (up >= 0 && !visitado[up] && mascara[up]) { visitado[up] = true; pilha[top++] = up; }
+                    if (down >= 0 && !visitado[down] && mascara[down]) { visitado[down] = true; pilha[top++] = down; }
                 }
             }
         }
@@ -113,7 +113,7 @@ public static class DetectorBuracos
     public static List<Retangulo> Detectar(SKBitmap arte, double areaMinima = 0.01)
     {
         int w = arte.Width, h = arte.Height;
-        bool[] c = MascaraTransparente(arte);
+        bool[] mascara = MascaraTransparente(arte);
         int[] rotulo = new int[w * h];
         int[] pilha = new int[w * h];
         // areaMinima is a share of the image: 0.01 on 1200 × 1800 drops regions under 21600 px.
@@ -122,16 +122,16 @@ public static class DetectorBuracos
         int proximoRotulo = 0;
 
         // Labels start at 1 because 0 in rotulo means not yet visited.
-        for (int i = 0; i < c.Length; i++)
+        for (int i = 0; i < mascara.Length; i++)
         {
-            if (!c[i] || rotulo[i] != 0) continue;
+            if (!mascara[i] || rotulo[i] != 0) continue;
 
             int rotuloAtual = ++proximoRotulo;
             int topo = 0;
             // Empilha um vizinho transparente ainda sem rótulo.
             void Empilhar(int indice)
             {
-                if (c[indice] && rotulo[indice] == 0)
+                if (mascara[indice] && rotulo[indice] == 0)
                 {
                     rotulo[indice] = rotuloAtual;
                     pilha[topo++] = indice;

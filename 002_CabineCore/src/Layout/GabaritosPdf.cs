@@ -24,7 +24,7 @@ namespace Cabine.Core.Layout;
 public static class GabaritosPdf
 {
     // 10x15 cm = 283,5 x 425,2 pontos (a cada 72 pontos por polegada, são 2,54 cm).
-    private const float PontosPorPixel = 72f / 300f;
+    private const float PontosPorPixel = 72f / Formatos.Dpi;
 
     /// <summary>
     /// Formats centimetre values with a decimal comma, so 15.24 shows as 15,2 in every label and
@@ -110,7 +110,7 @@ public static class GabaritosPdf
         {
             Title = "IxtaLia - gabaritos das molduras",
             Creator = "IxtaLia",
-            RasterDpi = 300,
+            RasterDpi = Formatos.Dpi,
         });
 
         // If the named font family cannot be found the lookup may give null, and the default
@@ -182,8 +182,8 @@ public static class GabaritosPdf
 
         // The gray rectangle is the whole art; the free area and the photo boxes are drawn over
         // it.
-        using (var paper = new SKPaint { Color = Cinza, IsAntialias = true })
-            c.DrawRect(x, topo, largPt, altPt, paper);
+        using (var arte = new SKPaint { Color = Cinza, IsAntialias = true })
+            c.DrawRect(x, topo, largPt, altPt, arte);
 
         // Only measurements that define a free area get the dashed box; otherwise this step is
         // skipped.
@@ -331,9 +331,9 @@ public static class GabaritosPdf
                 // Gray marks the art and white the photo areas, at one pixel per art pixel with no
                 // scaling; these are the same rectangles the PDF draws scaled down.
                 c.Clear(Cinza);
-                using var paper = new SKPaint { Color = SKColors.White };
+                using var branco = new SKPaint { Color = SKColors.White };
                 foreach (var f in m.Fotos)
-                    c.DrawRect(f.X, f.Y, f.Largura, f.Altura, paper);
+                    c.DrawRect(f.X, f.Y, f.Largura, f.Altura, branco);
             }
             var png = Imagens.ParaPng(gabarito);
             entrada.Write(png, 0, png.Length);
@@ -527,8 +527,8 @@ public static class GabaritosPdf
             using var fonteSk = new SKFont(fonte, 8.5f, 1f, 0f);
             // The patch is the text width plus 4 points of padding per side and 12 points tall,
             // centred on the line; the label baseline sits 3 points below the line.
-            var meio = fonteSk.MeasureText(texto, null) + 8f;
-            c.DrawRect((x1 + x2) / 2 - meio / 2, y1 - 6, meio, 12, limpa);
+            var largura = fonteSk.MeasureText(texto, null) + 8f;
+            c.DrawRect((x1 + x2) / 2 - largura / 2, y1 - 6, largura, 12, limpa);
 
             Centralizado(c, texto, (x1 + x2) / 2, y1 + 3, 8.5f, fonte, Indigo);
         }
@@ -545,9 +545,9 @@ public static class GabaritosPdf
 
             using var limpa = new SKPaint { Color = SKColors.White };
             using var fonteSk = new SKFont(fonte, 8.5f, 1f, 0f);
-            var meio = fonteSk.MeasureText(texto, null) + 8f;
+            var largura = fonteSk.MeasureText(texto, null) + 8f;
             // Same patch as the horizontal case, placed in the rotated coordinates.
-            c.DrawRect(x1 - meio / 2, (y1 + y2) / 2 - 6, meio, 12, limpa);
+            c.DrawRect(x1 - largura / 2, (y1 + y2) / 2 - 6, largura, 12, limpa);
 
             Centralizado(c, texto, x1, (y1 + y2) / 2 + 3, 8.5f, fonte, Indigo);
             c.Restore();

@@ -118,7 +118,7 @@ public static class Imagens
     /// O DPI embutido não altera os pixels: a arte de 1200x1800 continua tendo 1200x1800 pixels. Ele apenas diz
     /// ao software de impressão quantos pixels cabem em cada polegada, o que dá a folha na medida em cm.
     /// </remarks>
-    public static byte[] ParaJpeg(SKBitmap imagem, int qualidade = 95, int dpi = 300)
+    public static byte[] ParaJpeg(SKBitmap imagem, int qualidade = 95, int dpi = Formatos.Dpi)
     {
         using var instantanea = SKImage.FromBitmap(imagem);
         // quality is the encoder's 0 to 100 setting; the density is stamped afterwards, on the

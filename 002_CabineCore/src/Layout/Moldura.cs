@@ -106,7 +106,7 @@ public static class AnalisadorArte
         var areaMin = 0.03 * w * h;
         foreach (var b in buracos)
         {
-            if ((double)b.Area < areaMin)
+            if (b.Area < areaMin)
             {
                 resultado.Avisos.Add("Há uma área transparente muito pequena. Confira se ela é mesmo lugar de foto.");
                 break;

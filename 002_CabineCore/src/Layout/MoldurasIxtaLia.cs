@@ -322,8 +322,8 @@ public static class MoldurasIxtaLia
         // it. The end points p0 and p1 placed at those values make the three-stop gradient span
         // the whole sheet corner to corner, with no clamped band.
         var ps = new[] { (0.0, 0.0), (L, 0.0), (0.0, A), (L, A) }.Select(c => c.Item1 * dx + c.Item2 * dy).ToArray();
-        var (n, q) = (ps.Min(), ps.Max());
-        var (p0, p1) = (new SKPoint((float)(dx * n), (float)(dy * n)), new SKPoint((float)(dx * q), (float)(dy * q)));
+        var (menor, maior) = (ps.Min(), ps.Max());
+        var (p0, p1) = (new SKPoint((float)(dx * menor), (float)(dy * menor)), new SKPoint((float)(dx * maior), (float)(dy * maior)));
 
         // Premultiplied RGBA at the sheet size, encoded to PNG after the canvas is disposed.
         using var bmp = new SKBitmap(new SKImageInfo(L, A, SKColorType.Rgba8888, SKAlphaType.Premul));
@@ -337,7 +337,7 @@ public static class MoldurasIxtaLia
             };
             canvas.DrawRect(0, 0, L, A, fundo);
             var (s, ox, oy) = Escala(g, L, A);
-            var fx = (float)Borda(L, A);
+            var borda = (float)Borda(L, A);
             // Blur scales with the shorter side, 1.2% of it, so the shadows look alike on every
             // format.
             var blur = Math.Min(L, A) * 0.012f;
@@ -351,8 +351,8 @@ public static class MoldurasIxtaLia
                 // Each shadow has the same size as the white outline rectangle, shifted right by
                 // 30% of the blur and down by the full blur, so it shows below and to the right of
                 // the frame.
-                var r = SKRect.Create((float)(ox + x * s) - fx + blur * 0.3f,
-                    (float)(y * s) - fx + blur, (float)(l * s) + 2 * fx, (float)(a * s) + 2 * fx);
+                var r = SKRect.Create((float)(ox + x * s) - borda + blur * 0.3f,
+                    (float)(y * s) - borda + blur, (float)(l * s) + 2 * borda, (float)(a * s) + 2 * borda);
                 canvas.DrawRect(r, sombra);
             }
         }

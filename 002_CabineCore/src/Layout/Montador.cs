@@ -48,7 +48,7 @@ public static class Montador
 
         // One Mitchell cubic sampler is shared by photos and art, so both are scaled with the same
         // resampling.
-        var poses = new SKSamplingOptions(SKCubicResampler.Mitchell);
+        var amostragem = new SKSamplingOptions(SKCubicResampler.Mitchell);
         using var paintFoto = new SKPaint { IsAntialias = true };
 
         using (var filtroCor = FiltrosFoto.Criar(filtro))
@@ -58,11 +58,11 @@ public static class Montador
             // uma borda ou qualquer decoração entre uma foto e a outra fica por cima das duas. Como
             // cada foto é clipada na própria área + folga, dentro da faixa da sua cópia, nada vaza
             // para a cópia ao lado.
-            var larguraArea = Math.Max(1, layout.AreasArte.Count);
+            var colunas = Math.Max(1, layout.AreasArte.Count);
             // The sheet is split into equal vertical columns, one per art area: a 1200 px sheet
             // with two areas gives 600 px columns, and with no areas Max(1) leaves a single column
             // spanning the sheet.
-            var larguraCelulaFoto = layout.LarguraFolha / (float)larguraArea;
+            var larguraCelulaFoto = layout.LarguraFolha / (float)colunas;
             var imagensFotos = fotos.Select(SKImage.FromBitmap).ToList();
             try
             {
@@ -82,7 +82,7 @@ public static class Montador
                     // centre 900, 900 / 600 = column 1, so the clip runs from 600 to 1200 and the
                     // bleed stops at the copy's border; the clamp keeps centres past the sheet
                     // edges in range.
-                    var coluna = Math.Clamp((int)((area.X + area.Largura / 2f) / larguraCelulaFoto), 0, larguraArea - 1);
+                    var coluna = Math.Clamp((int)((area.X + area.Largura / 2f) / larguraCelulaFoto), 0, colunas - 1);
                     var celulaFoto = SKRect.Intersect(destino, SKRect.Create(coluna * larguraCelulaFoto, 0, larguraCelulaFoto, layout.AlturaFolha));
                     // A slot lying entirely outside its column falls back to clipping only to its
                     // bleed rectangle.
@@ -100,7 +100,7 @@ public static class Montador
                         // next photo.
                         canvas.Scale(-1, 1, destino.MidX, destino.MidY);
                     }
-                    canvas.DrawImage(img, recorte, destino, poses, paintFiltro);
+                    canvas.DrawImage(img, recorte, destino, amostragem, paintFiltro);
                     canvas.Restore();
                 }
             }
@@ -116,7 +116,7 @@ public static class Montador
             // photos.
             using var imagemArte = SKImage.FromBitmap(arte);
             foreach (var area in layout.AreasArte)
-                canvas.DrawImage(imagemArte, SKRect.Create(area.X, area.Y, area.Largura, area.Altura), poses, paintFoto);
+                canvas.DrawImage(imagemArte, SKRect.Create(area.X, area.Y, area.Largura, area.Altura), amostragem, paintFoto);
         }
 
         // O QR vai POR CIMA da arte inteira, sem a decoração apagar o código, e SEM o filtro das

@@ -50,8 +50,8 @@ public static class PreviaModelo
                     }
                 }
                 fotos.Add(foto ?? (tipo == TipoExemplo.Nenhum
-                    ? Vazio((int)area.Largura, (int)area.Altura)
-                    : FotosExemplo.Gerar(tipo, numero, (int)area.Largura, (int)area.Altura)));
+                    ? Vazio(area.Largura, area.Altura)
+                    : FotosExemplo.Gerar(tipo, numero, area.Largura, area.Altura)));
             }
 
             // Sem folhaInteira, a prévia mostra só a cópia recortada da folha.

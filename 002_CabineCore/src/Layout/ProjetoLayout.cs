@@ -126,7 +126,7 @@ public sealed class ProjetoLayout
     public ElementoLayout NovoQr()
     {
         var (w, h) = Tamanho;
-        var tamanho = Math.Round(Math.Min(25 * 300 / 25.4, w * 0.6));
+        var tamanho = Math.Round(Math.Min(25 * Formatos.Dpi / 25.4, w * 0.6));
         var titulo = Math.Round(tamanho * 0.11);
         return new ElementoLayout { Tipo = TipoElemento.QrCode, Texto = "Escaneie e baixe a sua foto", Fonte = "Segoe UI", TamanhoFonte = titulo, Cor = "#FF1B2350", X = Math.Round((w - tamanho) / 2), Y = Math.Round((h - tamanho - titulo * 1.6) / 2), Largura = tamanho, Altura = tamanho };
     }

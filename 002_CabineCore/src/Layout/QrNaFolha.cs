@@ -54,17 +54,17 @@ public sealed record PosicaoQr(ElementoLayout Elemento, Retangulo AreaCopia, dou
 public static class QrNaFolha
 {
     /// <summary>Lado mínimo em pontos da folha: 2 cm a 300 pt/pol.</summary>
-    public const double LadoMinimo = 2.0 * 300.0 / 2.54;
+    public const double LadoMinimo = 2.0 * Formatos.Dpi / 2.54;
 
     /// <summary>Lado das bolinhas novas, 2,5 cm a 300 pt/pol.</summary>
-    public const double LadoNovo = 2.5 * 300.0 / 2.54;
+    public const double LadoNovo = 2.5 * Formatos.Dpi / 2.54;
 
     /// <summary>Pontos (1/300 pol) em centímetros, para a mensagem do aviso.</summary>
-    public static double Centimetros(double pixels) => pixels / 300.0 * 2.54;
+    public static double Centimetros(double pixels) => pixels / Formatos.Dpi * 2.54;
 
     /// <summary>Lado efetivo do QR: a caixa pode vir desenhada de lado a lado e o QR é quadrado.</summary>
     public static double Lado(ElementoLayout e) =>
-        System.Math.Max(1, System.Math.Min(e.Largura, e.Altura));
+        Math.Max(1, Math.Min(e.Largura, e.Altura));
 
     /// <summary>Matriz de módulos (true = escuro), um elemento por módulo, sem a folga que a lib acrescenta. Erro de correção Q.</summary>
     public static bool[,] Matriz(string conteudo)
@@ -76,7 +76,7 @@ public static class QrNaFolha
         // border on each side; for example, 29 rows at version 1 gives (29 - 21) / 2 = 4.
         int linhas = dados.ModuleMatrix.Count;
         int tamanho = 21 + 4 * (dados.Version - 1);
-        int recorte = System.Math.Max(0, (linhas - tamanho) / 2);
+        int recorte = Math.Max(0, (linhas - tamanho) / 2);
         var matriz = new bool[tamanho, tamanho];
         for (int linha = 0; linha < tamanho; linha++)
         {
@@ -98,7 +98,7 @@ public static class QrNaFolha
         // Half a point of slack absorbs rounding in the editor. LadoMinimo is about 236.2, so
         // 235.8 passes. A side of 200 points is reported as 1.7 cm against 237 points.
         if (pts + 0.5 >= LadoMinimo) return null;
-        return $"O QR está com {Centimetros(pts):0.0} cm. O mínimo recomendado é 2 cm ({System.Math.Ceiling(LadoMinimo)} pontos) para o celular ler a foto impressa.";
+        return $"O QR está com {Centimetros(pts):0.0} cm. O mínimo recomendado é 2 cm ({Math.Ceiling(LadoMinimo)} pontos) para o celular ler a foto impressa.";
     }
 
     /// <summary>Quadradinhos de cor parecida com o fundo: o celular lê mal a foto impressa e o QR deixa de abrir.</summary>
@@ -121,16 +121,16 @@ public static class QrNaFolha
         // below a gap of 4% of the side.
         float lado = (float)Lado(e);
         float largura = lado * 2f;
-        float altura = (float)System.Math.Max(8, e.TamanhoFonte * 1.5);
+        float altura = (float)Math.Max(8, e.TamanhoFonte * 1.5);
         float x = (lado - largura) / 2f;
         if (larguraArte > 0)
         {
             // Capping the width at larguraArte keeps the Clamp range non-negative, so Clamp cannot
             // throw. Example: lado 240, larguraArte 1000, e.X 900 gives width 480. An x of -120
             // would land at 780, which is clamped to 520, so x becomes -380.
-            largura = System.Math.Min(largura, (float)larguraArte);
+            largura = Math.Min(largura, (float)larguraArte);
             x = (lado - largura) / 2f;
-            x = (float)(System.Math.Clamp(e.X + x, 0, larguraArte - largura) - e.X);
+            x = (float)(Math.Clamp(e.X + x, 0, larguraArte - largura) - e.X);
         }
         return SKRect.Create(x, lado + lado * 0.04f, largura, altura);
     }
@@ -147,13 +147,13 @@ public static class QrNaFolha
         try
         {
             var corte = posicao.AreaCopia;
-            canvas.ClipRect(SKRect.Create((float)corte.X, (float)corte.Y, (float)corte.Largura, (float)corte.Altura));
+            canvas.ClipRect(SKRect.Create(corte.X, corte.Y, corte.Largura, corte.Altura));
             // Dividing by the zoom turns the copy width into element units for AreaTexto; the
             // floor on escala avoids division by zero.
             Desenhar(canvas, posicao.Elemento, posicao.X, posicao.Y, posicao.Escala, conteudo,
-                corte.Largura / System.Math.Max(0.0001, posicao.Escala));
+                corte.Largura / Math.Max(0.0001, posicao.Escala));
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             // Any failure is logged and swallowed, so one bad QR never stops the sheet from being
             // drawn.
@@ -188,13 +188,13 @@ public static class QrNaFolha
         }
         bool[,] matriz = Matriz(link);
         int n = matriz.GetLength(0);
-        int folga = System.Math.Clamp(e.MargemQr, 0, 10);
+        int folga = Math.Clamp(e.MargemQr, 0, 10);
         int totalModulos = n + 2 * folga;
         // The zoom is folded into lado2 instead of a canvas transform, and the origin is rounded
         // to whole pixels.
-        int px = (int)System.Math.Round(x);
-        int py = (int)System.Math.Round(y);
-        int lado2 = System.Math.Max(1, (int)System.Math.Round(lado * escala));
+        int px = (int)Math.Round(x);
+        int py = (int)Math.Round(y);
+        int lado2 = Math.Max(1, (int)Math.Round(lado * escala));
         using (var branco = new SKPaint { IsAntialias = false, Color = RenderizadorLayout.Cor(e.CorFundoQr, SKColors.White) })
             canvas.DrawRect(SKRect.Create(px, py, lado2, lado2), branco);
         double modulo = lado2 / (double)totalModulos;
@@ -202,8 +202,8 @@ public static class QrNaFolha
         // the same width; below 1 it stays fractional rather than collapsing to zero. The leftover
         // is split to centre the symbol. Example: lado2 300, n 25, folga 4 gives 33 modules; 9.09
         // floors to 9, leftover 3, offset 1, so modules start 37 pixels in.
-        if (modulo >= 1) modulo = System.Math.Floor(modulo);
-        double deslocamento = System.Math.Floor((lado2 - modulo * totalModulos) / 2.0);
+        if (modulo >= 1) modulo = Math.Floor(modulo);
+        double deslocamento = Math.Floor((lado2 - modulo * totalModulos) / 2.0);
         double dx = px + deslocamento + folga * modulo;
         double dy = py + deslocamento + folga * modulo;
         using var bolinha = new SKPaint { IsAntialias = false, Color = RenderizadorLayout.Cor(e.CorQuadradinhos, SKColors.Black) };
@@ -234,8 +234,8 @@ public static class QrNaFolha
         float lado = (float)Lado(e);
         // The pill height is 13% of the side, with a floor of 14, and the width is at least the
         // side or 6.5 heights. A side of 295 gives a height of about 38.4 and a width of 295.
-        float altura = System.Math.Max(14, lado * 0.13f);
-        float largura = System.Math.Max(lado, altura * 6.5f);
+        float altura = Math.Max(14, lado * 0.13f);
+        float largura = Math.Max(lado, altura * 6.5f);
         // The pill goes above the QR when the element has room above it on the base sheet,
         // otherwise below baseTexto, with a gap of 3% of the side either way.
         float topo = e.Y - altura - lado * 0.03f >= 0 ? -altura - lado * 0.03f : baseTexto + lado * 0.03f;

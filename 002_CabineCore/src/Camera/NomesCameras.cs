@@ -12,7 +12,7 @@ public static class NomesCameras
     /// <summary>
     /// Pares Canon: código do modelo ↔ nome da linha Rebel do mesmo aparelho.
     /// </summary>
-    private static readonly (string Codigo, string Ptp)[] Canon =
+    private static readonly (string Codigo, string Rebel)[] Canon =
     [
         ("4000D", "T100"),
         ("2000D", "T7"),
@@ -40,14 +40,14 @@ public static class NomesCameras
     public static string CanonComOutroNome(string nome)
     {
         var limpo = (nome ?? "").Trim();
-        foreach (var (codigo, ptp) in Canon)
+        foreach (var (codigo, rebel) in Canon)
         {
             if (Regex.IsMatch(limpo, $@"\bEOS\s+{codigo}\b", RegexOptions.IgnoreCase))
             {
-                return limpo + " (Rebel " + ptp + ")";
+                return limpo + " (Rebel " + rebel + ")";
             }
 
-            if (Regex.IsMatch(limpo, $@"\bREBEL\s+{ptp}\b", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(limpo, $@"\bREBEL\s+{rebel}\b", RegexOptions.IgnoreCase))
             {
                 return Regex.Replace(limpo, @"\bREBEL\b", "Rebel", RegexOptions.IgnoreCase) + " (" + codigo + ")";
             }

@@ -58,7 +58,7 @@ public static class CodigoSessao
     /// <summary>Sorteado puro (8 letras) ou com conferência (12). Maiúsculo e sem ambíguos.</summary>
     public static bool Valido(string? codigo)
     {
-        return codigo is { Length: 8 or (Sorteadas + LetrasConferencia) }
+        return codigo is { Length: Sorteadas or (Sorteadas + LetrasConferencia) }
             && codigo.All(Alfabeto.Contains);
     }
 

@@ -41,7 +41,7 @@ public sealed class ArteEvento
     public AjusteFoto Ajuste { get; set; } = new();
     public List<ElementoLayout> Qrs { get; set; } = [];
 
-    public Cabine.Core.Layout.FormatoArte Formato { get; set; }
+    public FormatoArte Formato { get; set; }
     public int LarguraArte { get; set; }
     public int AlturaArte { get; set; }
     public string? Projeto { get; set; }
@@ -201,7 +201,7 @@ public sealed class ConfigEvento
 
     public bool PedirTermoImagem { get; set; } = false;
     /// <summary>O termo que a cabine mostra antes da foto; vazio é o padrão da
-    /// casa (<see cref="Cabine.Core.Eventos.TermoImagem.Padrao"/>).</summary>
+    /// casa (<see cref="TermoImagem.Padrao"/>).</summary>
     public string? TextoTermoImagem { get; set; }
 
     /// <summary>

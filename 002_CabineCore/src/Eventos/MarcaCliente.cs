@@ -237,13 +237,13 @@ public static class MarcaCliente
             foreach (var (k, v) in t)
                 if (v is JsonValue jv && jv.TryGetValue<string>(out var s)) textos[k] = s;
 
-        var molduras = new Dictionary<string, ArquivoMarca>(StringComparer.Ordinal);
+        var arquivos = new Dictionary<string, ArquivoMarca>(StringComparer.Ordinal);
         // Each object entry under arquivos becomes an ArquivoMarca keyed by slot, and non-object
         // entries are dropped. A missing size becomes 0, and missing dimensions stay null.
         if (raiz["arquivos"] is JsonObject arq)
             foreach (var (vaga, v) in arq)
                 if (v is JsonObject a)
-                    molduras[vaga] = new ArquivoMarca(Texto(a["nome"]), Texto(a["tipo"]), Numero(a["tamanho"]) ?? 0,
+                    arquivos[vaga] = new ArquivoMarca(Texto(a["nome"]), Texto(a["tipo"]), Numero(a["tamanho"]) ?? 0,
                         Numero(a["largura"]) is { } w ? (int)w : null, Numero(a["altura"]) is { } h ? (int)h : null);
 
         // A missing versao becomes 0, and a missing or unparsable validade becomes
@@ -262,7 +262,7 @@ public static class MarcaCliente
                 CorContagem: Texto(visual["corContagem"]), Fonte: Texto(visual["fonte"]),
                 PosicaoLogo: Texto(visual["posicaoLogo"]), TamanhoLogo: Texto(visual["tamanhoLogo"]), Textos: textos,
                 SemMarcaIxtaLia: visual["semMarcaIxtaLia"] is not JsonValue jvs || !jvs.TryGetValue<bool>(out var semMarca) || semMarca),
-            molduras,
+            arquivos,
             Texto(raiz["observacoes"]));
     }
 
@@ -317,13 +317,13 @@ public static class MarcaCliente
         // Every text in the set is rewritten, so a text the proposal omits or leaves blank returns
         // to its default instead of keeping a local edit.
         c.Textos ??= new TextosEvento();
-        foreach (var p2 in PropriedadesTextos())
+        foreach (var propriedade in PropriedadesTextos())
         {
-            var padrao = TextosEvento.Padrao(p2.Name);
-            var texto = v.Textos.TryGetValue(p2.Name, out var t) && !string.IsNullOrWhiteSpace(t) ? t : padrao;
+            var padrao = TextosEvento.Padrao(propriedade.Name);
+            var texto = v.Textos.TryGetValue(propriedade.Name, out var t) && !string.IsNullOrWhiteSpace(t) ? t : padrao;
             // Example: with the default "Foto {0} de {1}" and the proposal "Foto {0}", marker {1}
             // is lost, so the default is stored.
-            p2.SetValue(c.Textos, MantemMarcadores(padrao, texto) ? texto : padrao);
+            propriedade.SetValue(c.Textos, MantemMarcadores(padrao, texto) ? texto : padrao);
         }
     }
 
@@ -435,10 +435,9 @@ public static class MarcaCliente
             // nothing.
             using var rodada = graus == 0 ? null : Cabine.Core.Layout.Imagens.Girar(carregada, graus);
             var fonte = rodada ?? carregada;
-            var pronta = tipo == "jpeg"
+            return tipo == "jpeg"
                 ? (Cabine.Core.Layout.Imagens.ParaJpeg(fonte, 95, 300), "jpeg")
                 : (Cabine.Core.Layout.Imagens.ParaPng(fonte), "png");
-            return pronta;
         }
         catch (Exception) { return null; }
     }
@@ -450,20 +449,20 @@ public static class MarcaCliente
         // Twelve bytes is the smallest header the reads below need; the upper bound caps the
         // accepted size.
         if (b == null || b.Length < 12 || b.Length > 26214400) return false;
-        // Big-endian readers: rb reads 32 bits and rc 16 bits at byte offset i, with no bounds
+        // Big-endian readers: ler32 reads 32 bits and ler16 16 bits at byte offset i, with no bounds
         // check of their own.
-        uint rb(int i) => (uint)b[i] << 24 | (uint)b[i + 1] << 16 | (uint)b[i + 2] << 8 | b[i + 3];
-        int rc(int i) => (b[i] << 8) | b[i + 1];
-        uint versao = rb(0);
+        uint ler32(int i) => (uint)b[i] << 24 | (uint)b[i + 1] << 16 | (uint)b[i + 2] << 8 | b[i + 3];
+        int ler16(int i) => (b[i] << 8) | b[i + 1];
+        uint versao = ler32(0);
         // The first four bytes must be one of three accepted version values, grouped by the two
         // flags.
-        bool entrelacavel = versao == 0x00010000 || versao == 0x74727565, ccf = versao == 0x4F54544F;
+        bool versaoTrueType = versao == 0x00010000 || versao == 0x74727565, versaoCff = versao == 0x4F54544F;
         // A ttf must carry a TrueType-style value, an otf may carry either, and anything else
         // fails.
-        if (tipo == "ttf" && !entrelacavel || tipo == "otf" && !ccf && !entrelacavel || !entrelacavel && !ccf) return false;
+        if (tipo == "ttf" && !versaoTrueType || tipo == "otf" && !versaoCff && !versaoTrueType || !versaoTrueType && !versaoCff) return false;
         // The table count must be 4 to 64, and its 16-byte records after the 12-byte header must
         // fit; n = 10 needs 172 bytes.
-        int n = rc(4);
+        int n = ler16(4);
         if (n is < 4 or > 64 || 12 + (long)16 * n > b.Length) return false;
         int inicioTabelas = 12 + 16 * n;
         var tabelas = new Dictionary<string, (int Off, int Len)>(StringComparer.Ordinal);
@@ -476,21 +475,21 @@ public static class MarcaCliente
             // Offsets and lengths are read unsigned into long so they cannot wrap negative. Each
             // table must start after the directory, be non-empty, end inside the file and appear
             // only once, which also keeps the int casts in range.
-            long off = rb(e + 8), len = rb(e + 12);
+            long off = ler32(e + 8), len = ler32(e + 12);
             if (off < inicioTabelas || len == 0 || off + len > b.Length || !tabelas.TryAdd(etiqueta, ((int)off, (int)len))) return false;
         }
         if (new[] { "cmap", "head", "hhea", "hmtx", "maxp", "name" }.Any(x => !tabelas.ContainsKey(x))) return false;
         bool ttf = tabelas.ContainsKey("glyf") && tabelas.ContainsKey("loca"), cff = tabelas.ContainsKey("CFF ") || tabelas.ContainsKey("CFF2");
         // A CFF-style header needs a CFF table, while a TrueType-style one accepts either glyf
         // with loca or CFF.
-        if (ccf ? !cff : !ttf && !cff) return false;
+        if (versaoCff ? !cff : !ttf && !cff) return false;
         var head = tabelas["head"];
         // head must be at least 54 bytes long and hold a fixed check value at offset 12 and a
         // value from 16 to 16384 at offset 18, all inside the file because the table end was
         // checked.
-        if (head.Len < 54 || rb(head.Off + 12) != 0x5F0F3CF5 || rc(head.Off + 18) is < 16 or > 16384) return false;
+        if (head.Len < 54 || ler32(head.Off + 12) != 0x5F0F3CF5 || ler16(head.Off + 18) is < 16 or > 16384) return false;
         var maxp = tabelas["maxp"];
         // maxp needs a non-zero 16-bit value at offset 4, and hhea must be at least 36 bytes long.
-        return maxp.Len >= 6 && rc(maxp.Off + 4) > 0 && tabelas["hhea"].Len >= 36;
+        return maxp.Len >= 6 && ler16(maxp.Off + 4) > 0 && tabelas["hhea"].Len >= 36;
     }
 }

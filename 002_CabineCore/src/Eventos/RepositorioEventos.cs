@@ -161,8 +161,7 @@ public sealed class RepositorioEventos
         // The id is the date plus the sanitized name. On a clash it gets " (2)", " (3)" and so on,
         // so a second "Festa" on the same day becomes prefix_Festa (2).
         string prefixo = (data ?? DateTime.Now).ToString("yyyy-MM-dd");
-        string base1 = prefixo + "_" + NomesArquivo.Sanitizar(nome);
-        string id = base1, pasta = Path.Combine(PastaRaiz, id);
+        string id = prefixo + "_" + NomesArquivo.Sanitizar(nome), pasta = Path.Combine(PastaRaiz, id);
         for (int i = 2; Directory.Exists(pasta); i++) { id = $"{prefixo}_{NomesArquivo.Sanitizar(nome)} ({i})"; pasta = Path.Combine(PastaRaiz, id); }
 
         Evento evento = new() { Id = id, Nome = nome, CriadoEm = data ?? DateTime.Now };

@@ -20,7 +20,7 @@ public sealed class TextosEvento
     private static readonly TextosEvento Padroes = new();
     // Padrões antigos: um campo que ainda guarda um deles, tal e qual, recebe
     // o padrão atual.
-    private static readonly System.Collections.Generic.Dictionary<string, string> PadroesAntigos = new()
+    private static readonly Dictionary<string, string> PadroesAntigos = new()
     {
         ["EmailPronto"] = "Pronto! Você vai receber a foto em instantes."
     };

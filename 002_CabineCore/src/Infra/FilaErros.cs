@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 namespace Cabine.Core.Infra;
 
 /// <summary>
-/// Fila durável dos erros do cliente (item 13.4). Erro é anotado aqui na hora e enviado ao
+/// Fila durável dos erros do cliente. Erro é anotado aqui na hora e enviado ao
 /// servidor em lotes pequenos. A fila tem tamanho fixo para o custo ficar conhecido.
 ///
 /// O conteúdo é sanado antes de guardar: caminho de usuário cortado, segredos mascarados,
@@ -51,14 +51,14 @@ public sealed class FilaErros
     {
         try
         {
-            var m = Limpar(mensagem, 500);
-            var d = erro == null ? "" : Limpar(erro.ToString(), 6000);
+            var mensagemLimpa = Limpar(mensagem, 500);
+            var detalhe = erro == null ? "" : Limpar(erro.ToString(), 6000);
             var local = erro?.StackTrace?.Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .FirstOrDefault()?.Trim() ?? "";
             // Joins the masked message, the exception type and the masked first stack line; with
             // no exception the last two parts are empty, so repeats of the same message merge into
             // one entry.
-            var assinatura = $"{m}|{erro?.GetType().FullName}|{Limpar(local, 300)}";
+            var assinatura = $"{mensagemLimpa}|{erro?.GetType().FullName}|{Limpar(local, 300)}";
 
             lock (_trava)
             {
@@ -76,9 +76,9 @@ public sealed class FilaErros
                     {
                         Quando = (quando ?? DateTime.Now).ToString("o"),
                         Nivel = nivel,
-                        Origem = OrigemDe(m),
-                        Mensagem = m,
-                        Detalhe = d,
+                        Origem = OrigemDe(mensagemLimpa),
+                        Mensagem = mensagemLimpa,
+                        Detalhe = detalhe,
                         Assinatura = assinatura,
                     });
                     // Example: with 200 stored, the 201st append removes one entry at index 0, the
@@ -195,10 +195,10 @@ public sealed class FilaErros
                 pedido.Headers.Authorization =
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token.Trim());
             }
-            using var r = await http.SendAsync(pedido, ct);
+            using var resposta = await http.SendAsync(pedido, ct);
             // Nothing is removed on a failure status, so the same entries are sent again on the
             // next call.
-            if (!r.IsSuccessStatusCode)
+            if (!resposta.IsSuccessStatusCode)
             {
                 return false;
             }
@@ -261,10 +261,10 @@ public sealed class FilaErros
     {
         // Example: "Impressora: sem papel" gives Impressora; a colon at index 0 or past index 40
         // falls through to the first word.
-        var dois = mensagem.IndexOf(':');
-        if (dois > 0 && dois <= 40)
+        var doisPontos = mensagem.IndexOf(':');
+        if (doisPontos > 0 && doisPontos <= 40)
         {
-            return mensagem[..dois].Trim();
+            return mensagem[..doisPontos].Trim();
         }
         var primeira = mensagem.Split(' ', 2)[0].Trim(',', '.', ';');
         // A first word longer than 30 characters gives an empty origin.

@@ -6,7 +6,7 @@
 namespace Cabine.Core.Infra;
 
 /// <summary>
-/// Log diário do cabine (item 13.2). Grava o arquivo de hoje e mantém 90 dias.
+/// Log diário do cabine. Grava o arquivo de hoje e mantém 90 dias.
 /// </summary>
 public static class Log
 {

@@ -14,7 +14,7 @@ using System.Text.RegularExpressions;
 namespace Cabine.Core.Infra;
 
 /// <summary>
-/// Painel em tempo real do dono (v1.40).
+/// Painel em tempo real do dono.
 ///
 /// Junta num jornal só o que já existia espalhado (câmera, fila, papel,
 /// internet) e o que faltava (o estado em si, o diagnóstico consentido, a
@@ -35,7 +35,7 @@ public static class PainelDono
     /// </summary>
     public const int MaximoItens = 60;
 
-    // O que a bolinha do painel mostra (RF13).
+    // O que a bolinha do painel mostra.
     public const string Ok = "ok";
     public const string Atencao = "atencao";
     public const string Erro = "erro";
@@ -78,13 +78,13 @@ public static class PainelDono
 
     // ---------- Estado por trás da bolinha ----------
 
-    /// <summary>Câmera: avisa quando está sem as resoluções configuradas (RF13).</summary>
+    /// <summary>Câmera: avisa quando está sem as resoluções configuradas.</summary>
     public static string EstadoCamera(bool pronta, bool erro, bool comAviso)
         => !pronta ? (erro ? Erro : CameraDesligada)
          : comAviso ? Atencao : Ok;
 
     /// <summary>
-    /// Impressora: só faz sentido no modo fotos+impressão (RF17). Com trabalho
+    /// Impressora: só faz sentido no modo fotos+impressão. Com trabalho
     /// parado na fila, a impressora avisa; falha, erro.
     /// </summary>
     public static string EstadoImpressora(bool usaImpressao, bool ok, int trabalhosNaFila)
@@ -94,7 +94,7 @@ public static class PainelDono
         : Ok;
 
     /// <summary>
-    /// Papel: quando a impressora informa quantas folhas restam (BLA-36), o
+    /// Papel: quando a impressora informa quantas folhas restam, o
     /// painel avisa com antecedência; quando não informa, só avisa se o
     /// driver diz que acabou.
     /// </summary>
@@ -114,7 +114,7 @@ public static class PainelDono
         };
     }
 
-    /// <summary>Internet: avisa se o RETAGUARDA ficou inacessível ou lento (RNF9).</summary>
+    /// <summary>Internet: avisa se o RETAGUARDA ficou inacessível ou lento.</summary>
     public static string EstadoInternet(bool nuvemFora, TimeSpan? ultimoTempo)
         => nuvemFora ? InternetSem
          : ultimoTempo is { } t && t > LimiteLenta ? InternetLenta
@@ -134,10 +134,10 @@ public static class PainelDono
     /// <summary>Texto único do status, no formato do RETAGUARDA.</summary>
     public static string JsonStatus(StatusCabine s)
     {
-        var o = CorpoStatus(s);
+        var corpo = CorpoStatus(s);
         // The key is only added when true, so a normal status carries no encerrando field at all.
-        if (s.Encerrando) o["encerrando"] = true;
-        return o.ToJsonString();
+        if (s.Encerrando) corpo["encerrando"] = true;
+        return corpo.ToJsonString();
     }
 
     private static JsonObject CorpoStatus(StatusCabine s)
@@ -145,7 +145,7 @@ public static class PainelDono
         // Counters are clamped at zero. filaFotosDesde is only sent while the queue is non-empty,
         // and SpecifyKind relabels it as UTC without converting it, so the caller must already
         // hold a UTC time.
-        var o = new JsonObject
+        return new JsonObject
         {
             ["versao"] = s.Versao,
             ["nomePc"] = Curto(s.NomePc, MaximoItens),
@@ -171,7 +171,6 @@ public static class PainelDono
             ["disco"] = s.Disco,
             ["discoLivreMb"] = s.DiscoLivreMb is { } m ? Math.Max(0L, m) : null
         };
-        return o;
     }
 
     /// <summary>
@@ -183,7 +182,7 @@ public static class PainelDono
 
     /// <summary>
     /// Decide se o clique sai para a nuvem agora. No máximo um por minuto,
-    /// mesmo que o dono aperte o botão vinte vezes seguidas (RF16), e, sem
+    /// mesmo que o dono aperte o botão vinte vezes seguidas, e, sem
     /// mudança, de novo a cada cinco minutos enquanto o cabine estiver no ar.
     /// </summary>
     public static bool DeveEnviar(DateTime agoraUtc, DateTime? ultimoEnvioUtc, bool mudou)
@@ -221,24 +220,24 @@ public static class PainelDono
         IEnumerable<ItemDiagnostico> itens)
     {
         // Take stops after MaximoItens, so any items beyond 60 are dropped without notice.
-        var arr = new JsonArray();
+        var lista = new JsonArray();
         foreach (var item in itens.Take(MaximoItens))
-            arr.Add(new JsonObject
+            lista.Add(new JsonObject
             {
                 ["nome"] = Curto(item.Nome, 80) ?? "",
                 ["situacao"] = TextoSituacao(item.Situacao),
                 ["detalhe"] = Curto(item.Detalhe, 500) ?? ""
             });
         // Same header fields as the status, so the back office can match a diagnostic to a booth.
-        var o = new JsonObject
+        var corpo = new JsonObject
         {
             ["versao"] = versao,
             ["nomePc"] = Curto(nomePc, MaximoItens),
             ["evento"] = evento ?? "",
             ["eventoNome"] = Curto(eventoNome, 120),
-            ["itens"] = arr
+            ["itens"] = lista
         };
-        return o.ToJsonString();
+        return corpo.ToJsonString();
     }
 
     /// <summary>Resumo do diagnóstico para o toast e o título do painel local.</summary>

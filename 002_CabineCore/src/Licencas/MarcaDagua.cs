@@ -33,9 +33,9 @@ public static class MarcaDagua
             Desenhar(canvas, original.Width, original.Height);
 
         // Preserva o dpi ao regravar
-        var dpi = Layout.JpegDpi.Ler(jpeg);
+        var dpi = JpegDpi.Ler(jpeg);
         // A dpi of zero or less is treated as unknown, and 300 is written instead.
-        return Layout.Imagens.ParaJpeg(original, qualidade, dpi > 0 ? dpi : 300);
+        return Imagens.ParaJpeg(original, qualidade, dpi > 0 ? dpi : 300);
     }
 
     /// <summary>Desenha o mosaico + a faixa central. Separado pra poder testar sem arquivo.</summary>

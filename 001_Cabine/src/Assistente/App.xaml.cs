@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Threading;
 using System.Windows;

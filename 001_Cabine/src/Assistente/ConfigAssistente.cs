@@ -17,9 +17,9 @@ public sealed class ConfigAssistente
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxtaLia", "Assistente");
 
     /// <summary>A cabine PRINCIPAL alimentada por este PC.</summary>
-    public Cabine.Core.Config.ConfigCabine ConfigPrincipal { get; set; } = new();
+    public ConfigCabine ConfigPrincipal { get; set; } = new();
     /// <summary>A cabine SECUNDÁRIA.</summary>
-    public Cabine.Core.Config.ConfigCabine ConfigSecundaria { get; set; } = new();
+    public ConfigCabine ConfigSecundaria { get; set; } = new();
 
     /// <summary>O modo da cabine secundária: "reserva" (padrão) ou "segunda".</summary>
     public string ModoSecundaria { get; set; } = "reserva";

@@ -45,7 +45,7 @@ public partial class JanelaAssistente : System.Windows.Window
     /// Bound to ListaImpressoes; Registrar keeps the newest line first and at most 12 lines.
     /// </summary>
     private readonly ObservableCollection<string> _ultimas = new();
-    private readonly System.Windows.Threading.DispatcherTimer _relogio = new() { Interval = System.TimeSpan.FromSeconds(2) };
+    private readonly System.Windows.Threading.DispatcherTimer _relogio = new() { Interval = TimeSpan.FromSeconds(2) };
     /// <summary>
     /// Each service gets its own pending folder and reads its config through a lambda, so it sees
     /// the printer name the user picks later.
@@ -69,7 +69,7 @@ public partial class JanelaAssistente : System.Windows.Window
     /// <summary>
     /// MinValue means the tablet has never made contact since the window opened.
     /// </summary>
-    private System.DateTime _ultimoContato = System.DateTime.MinValue;
+    private DateTime _ultimoContato = DateTime.MinValue;
     private string _ipDoIpad = "";
     /// <summary>
     /// Counts photos in alternate mode; an odd value sends to the principal printer, an even value
@@ -170,7 +170,7 @@ public partial class JanelaAssistente : System.Windows.Window
             // Contact may come off the UI thread; the tablet's IP is shown.
             iniciando.Contato += ip => Dispatcher.BeginInvoke(() =>
             {
-                _ultimoContato = System.DateTime.Now;
+                _ultimoContato = DateTime.Now;
                 _ipDoIpad = ip;
                 MostrarContato();
             });
@@ -240,7 +240,7 @@ public partial class JanelaAssistente : System.Windows.Window
         }
         // The job name is the arrival time plus the trimmed client name when one is given, such as
         // "iPad 14:03:27" with no name.
-        var nomeTrabalho = $"iPad {System.DateTime.Now:HH:mm:ss}" + (string.IsNullOrWhiteSpace(nome) ? "" : " " + nome.Trim());
+        var nomeTrabalho = $"iPad {DateTime.Now:HH:mm:ss}" + (string.IsNullOrWhiteSpace(nome) ? "" : " " + nome.Trim());
         servico.Enfileirar(new TrabalhoImpressao(jpeg, formato.Value, copias, nomeTrabalho));
 
         // Only an explicit false counts as waiting; a null guarantee is treated like a confirmed
@@ -327,7 +327,7 @@ public partial class JanelaAssistente : System.Windows.Window
     {
         var status = servico.UltimoStatus;
         return status.SemPapel || (!status.Ok && !status.Mensagem.StartsWith("Verificando",
-            System.StringComparison.OrdinalIgnoreCase));
+            StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
@@ -341,7 +341,7 @@ public partial class JanelaAssistente : System.Windows.Window
             ok = true,
             codigo = codigo is null ? (bool?)null : ServidorAssistente.CodigoConfere(codigo, _cfg.Codigo),
             nome = "IxtaLia Assistente de Impressão",
-            computador = System.Environment.MachineName,
+            computador = Environment.MachineName,
             versao = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3),
             principal = _cfg.ConfigPrincipal.Impressora,
             secundaria = _cfg.ConfigSecundaria.Impressora,
@@ -498,7 +498,7 @@ public partial class JanelaAssistente : System.Windows.Window
                 System.Printing.EnumeratedPrintQueueTypes.Local,
                 System.Printing.EnumeratedPrintQueueTypes.Connections,
             });
-            using var fila = filas.FirstOrDefault(f => string.Equals(f.FullName, config.Impressora, System.StringComparison.OrdinalIgnoreCase));
+            using var fila = filas.FirstOrDefault(f => string.Equals(f.FullName, config.Impressora, StringComparison.OrdinalIgnoreCase));
             // The queues that are not this printer's are released now; fila goes at the end.
             foreach (var outra in filas) if (outra != fila) outra.Dispose();
             if (fila is null)
@@ -538,12 +538,11 @@ public partial class JanelaAssistente : System.Windows.Window
     /// from an earlier day reads as 0 without being written. The window and /status both show it.
     /// </summary>
     private int ImpressasDeHoje =>
-        _cfg.DiaContagem == System.DateTime.Now.ToString("yyyy-MM-dd") ? _cfg.ImpressasHoje : 0;
+        _cfg.DiaContagem == DateTime.Now.ToString("yyyy-MM-dd") ? _cfg.ImpressasHoje : 0;
 
     private void MostrarContador()
     {
-        var hoje = ImpressasDeHoje;
-        TxtHoje.Text = hoje.ToString("N0");
+        TxtHoje.Text = ImpressasDeHoje.ToString("N0");
         TxtTotal.Text = _cfg.TotalImpressas.ToString("N0");
     }
 
@@ -568,15 +567,15 @@ public partial class JanelaAssistente : System.Windows.Window
             }
             return;
         }
-        var passado = System.DateTime.Now - _ultimoContato;
+        var passado = DateTime.Now - _ultimoContato;
         // Three states: no contact yet, contact under 2 minutes ago (online), or older (last
         // contact time).
-        if (_ultimoContato == System.DateTime.MinValue)
+        if (_ultimoContato == DateTime.MinValue)
         {
             TxtIpad.Text = "Esperando o iPad… (no app do iPad: painel › Impressão › Pelo computador)";
             LuzIpad.Fill = (System.Windows.Media.Brush)FindResource("Borda");
         }
-        else if (passado < System.TimeSpan.FromMinutes(2))
+        else if (passado < TimeSpan.FromMinutes(2))
         {
             // Seconds are at least 1: a contact 0.3 s ago shows "1 s", one 45.8 s ago shows "45
             // s".
@@ -597,8 +596,8 @@ public partial class JanelaAssistente : System.Windows.Window
             .Where(n => n.OperationalStatus == OperationalStatus.Up
                 && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
                 && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel
-                && !n.Description.Contains("Virtual", System.StringComparison.OrdinalIgnoreCase)
-                && !n.Description.Contains("Hyper-V", System.StringComparison.OrdinalIgnoreCase))
+                && !n.Description.Contains("Virtual", StringComparison.OrdinalIgnoreCase)
+                && !n.Description.Contains("Hyper-V", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(n => n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses)
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.Address.ToString().StartsWith("169.254."))
@@ -651,7 +650,7 @@ public partial class JanelaAssistente : System.Windows.Window
     }
 
     /// <summary>Um envio recebido: quando chegou, o que foi respondido e a fila em que ficou.</summary>
-    private sealed record SessaoRecebida(System.DateTime Quando, RespostaImpressao? Resposta, ServicoImpressao? Servico);
+    private sealed record SessaoRecebida(DateTime Quando, RespostaImpressao? Resposta, ServicoImpressao? Servico);
 
     /// <summary>Recebimento idempotente: a resposta fica guardada para a mesma sessão repetida
     /// durante 10 minutos. Se a resposta não chegar ao iPad, ele pode repetir o pedido sem que
@@ -672,7 +671,7 @@ public partial class JanelaAssistente : System.Windows.Window
                 // Expired entries are purged on each call, so the table only holds sessions from
                 // the last 10 minutes.
                 foreach (var antiga in _sessoes
-                    .Where(k => System.DateTime.Now - k.Value.Quando > System.TimeSpan.FromMinutes(10))
+                    .Where(k => DateTime.Now - k.Value.Quando > TimeSpan.FromMinutes(10))
                     .Select(k => k.Key).ToList())
                     _sessoes.Remove(antiga);
                 if (_sessoes.TryGetValue(chave, out var anterior))
@@ -747,7 +746,7 @@ public partial class JanelaAssistente : System.Windows.Window
         base.OnClosing(e);
     }
 
-    protected override void OnClosed(System.EventArgs e)
+    protected override void OnClosed(EventArgs e)
     {
         // The timer is stopped first, so a tick cannot reopen the port after the server is
         // disposed.

@@ -5,7 +5,7 @@ using Cabine.Core.Infra;
 namespace Cabine.Assistente;
 
 /// <summary>
-/// Servidor HTTP minúsculo do Assistente (RFC 9.2 · RF-IM14): recebe a foto e
+/// Servidor HTTP minúsculo do Assistente: recebe a foto e
 /// decide o caminho de impressão. Sem dependência de pacote externo — fala
 /// HTTP/1.1 direto no socket, porque o protocolo é mínimo (2 rotas, CORS para
 /// o Web neste aparelho, foto em uma passada).
@@ -98,8 +98,8 @@ public sealed class ServidorAssistente : IDisposable
                 var campos = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string linha in linhas.Skip(1))
                 {
-                    int dois = linha.IndexOf(':');
-                    if (dois > 0) campos[linha[..dois].Trim()] = linha[(dois + 1)..].Trim();
+                    int doisPontos = linha.IndexOf(':');
+                    if (doisPontos > 0) campos[linha[..doisPontos].Trim()] = linha[(doisPontos + 1)..].Trim();
                 }
 
                 string caminho = alvo.Split('?')[0].TrimEnd('/');
@@ -211,8 +211,7 @@ public sealed class ServidorAssistente : IDisposable
                            "Access-Control-Allow-Private-Network: true\r\n" +
                            "Cache-Control: no-store\r\n" +
                            "Connection: close\r\n\r\n";
-        byte[] cab = Encoding.ASCII.GetBytes(cabecalho);
-        await rede.WriteAsync(cab);
+        await rede.WriteAsync(Encoding.ASCII.GetBytes(cabecalho));
         if (dados.Length > 0) await rede.WriteAsync(dados);
         await rede.FlushAsync();
     }

@@ -5,7 +5,7 @@ using Cabine.Core.Infra;
 namespace Cabine.App.Impressao;
 
 /// <summary>
-/// Como o tirinha com QR é cortado (RF-IM13). DNP com corte automático usa o
+/// Como o tirinha com QR é cortado. DNP com corte automático usa o
 /// FullCut da DS40; qualquer outra impressora sem corte automático a gente
 /// garante no desenho do próprio tirinha, cortando na janela entre as duas
 /// fotos — só bloqueia para traço de alinhamento que o vendedor ofereceu e

@@ -78,7 +78,7 @@ internal sealed record OpcoesDriver(OpcaoPapel? Papel15x10, OpcaoPapel? PapelTir
     private static string Local(XElement e) => Nome(e)[(Nome(e).IndexOf(':') + 1)..];
 
     private static string Espaco(XElement e) =>
-        Nome(e).IndexOf(':') is > 0 and var dois ? e.GetNamespaceOfPrefix(Nome(e)[..dois])?.NamespaceName ?? "" : "";
+        Nome(e).IndexOf(':') is > 0 and var doisPontos ? e.GetNamespaceOfPrefix(Nome(e)[..doisPontos])?.NamespaceName ?? "" : "";
 
     private static string? Exibido(XElement e) => e.Elements(XName.Get("Property", Psf))
         .FirstOrDefault(p => Local(p) == "DisplayName")?.Element(Valor)?.Value;

@@ -84,11 +84,11 @@ internal static class PerfisImpressora
         foreach (var campo in new[] { driver ?? "", nome ?? "" })
             foreach (var assinatura in new[] { "PDF", "OneNote", "XPS", "Fax", "AnyDesk", "Send to", "Microsoft Print", "Enviar para" })
                 if (campo.Contains(assinatura, StringComparison.OrdinalIgnoreCase)) return true;
-        var porta0 = porta ?? "";
-        return porta0.StartsWith("nul", StringComparison.OrdinalIgnoreCase)
-            || porta0.StartsWith("PORTPROMPT", StringComparison.OrdinalIgnoreCase)
-            || porta0.StartsWith("FILE:", StringComparison.OrdinalIgnoreCase)
-            || porta0.StartsWith("AD_Port", StringComparison.OrdinalIgnoreCase);
+        var nomePorta = porta ?? "";
+        return nomePorta.StartsWith("nul", StringComparison.OrdinalIgnoreCase)
+            || nomePorta.StartsWith("PORTPROMPT", StringComparison.OrdinalIgnoreCase)
+            || nomePorta.StartsWith("FILE:", StringComparison.OrdinalIgnoreCase)
+            || nomePorta.StartsWith("AD_Port", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Linha para mostrar: o modelo reconhecido ou o driver cru com "não reconhecido".</summary>

@@ -165,13 +165,13 @@ internal static class PerfisDnp
         if (media is null || !media.Width.HasValue || !media.Height.HasValue)
             return "Papel: tamanho não informado pelo driver";
         // dpx → mm: 1 dpx = 1/96 pol = 25,4/96 mm.
-        var largura_mm = media.Width.Value / 96.0 * 25.4;
-        var altura_mm = media.Height.Value / 96.0 * 25.4;
+        var larguraMm = media.Width.Value / 96.0 * 25.4;
+        var alturaMm = media.Height.Value / 96.0 * 25.4;
         var nome = NomePapel(ticket);
         var rotulo = string.IsNullOrEmpty(nome) ? "" : $"({nome}) ";
         return PapelCerto(ticket)
-            ? $"Papel: {rotulo}{largura_mm:0} x {altura_mm:0} mm - correto"
-            : $"Papel errado: {rotulo}{largura_mm:0} x {altura_mm:0} mm - o programa corrige na hora de imprimir";
+            ? $"Papel: {rotulo}{larguraMm:0} x {alturaMm:0} mm - correto"
+            : $"Papel errado: {rotulo}{larguraMm:0} x {alturaMm:0} mm - o programa corrige na hora de imprimir";
     }
 
     /// <summary>O papel que o ticket escolhe, como o driver o chama.</summary>
@@ -182,7 +182,7 @@ internal static class PerfisDnp
             using var xml = ticket.GetXmlStream();
             var papel = XDocument.Load(xml).Descendants()
                 .FirstOrDefault(e => e.Name.LocalName == "Feature"
-                    && (((string?)e.Attribute("name")) ?? "").EndsWith(":PageMediaSize", StringComparison.Ordinal));
+                    && ((string?)e.Attribute("name") ?? "").EndsWith(":PageMediaSize", StringComparison.Ordinal));
             var escolhido = papel?.Elements().FirstOrDefault(e => e.Name.LocalName == "Option");
             var nome = (string?)escolhido?.Attribute("name");
             return nome is null ? null : nome[(nome.IndexOf(':') + 1)..];
@@ -224,7 +224,7 @@ internal static class PerfisDnp
 
     /// <summary>Versão e tamanho dos dados do driver, pelo perfil que o próprio driver monta hoje (uma vez
     /// por fila e driver).</summary>
-    private static (ushort Impressora, ushort Driver)? Referencia(PrintQueue fila)
+    private static (ushort Versao, ushort TamanhoDados)? Referencia(PrintQueue fila)
     {
         var chave = fila.Name + "|" + ServicoImpressao.NomeDriver(fila);
         if (Referencias.TryGetValue(chave, out var atual)) return atual;
@@ -282,7 +282,7 @@ internal static class PerfisDnp
         using var xml = ticket.GetXmlStream();
         var cortador = XDocument.Load(xml).Descendants()
             .FirstOrDefault(e => e.Name.LocalName == "Feature"
-                && (((string?)e.Attribute("name")) ?? "").EndsWith(":DocumentCUTTERCONTROL", StringComparison.Ordinal));
+                && ((string?)e.Attribute("name") ?? "").EndsWith(":DocumentCUTTERCONTROL", StringComparison.Ordinal));
         var escolhido = cortador?.Elements().FirstOrDefault(e => e.Name.LocalName == "Option");
         var nome = (string?)escolhido?.Attribute("name");
         return nome is null ? null : nome[(nome.IndexOf(':') + 1)..];

@@ -1,5 +1,5 @@
 /*
- * Records passed around for printing. TrabalhaoImpressao carries the JPEG bytes, format, copies
+ * Records passed around for printing. TrabalhoImpressao carries the JPEG bytes, format, copies
  * and name of one job. StatusImpressora reports printer state, with optional details.
  */
 using Cabine.Core.Infra;

@@ -1155,11 +1155,11 @@ public sealed class ServicoImpressao : IDisposable
             if (corte == null)
                 return CriarTicketGenerico(fila, baseTicket, xmlBase, corteDuasPolegadas);
 
-            string corteName = (string)corte.Attribute("name")!;
+            string nomeCorte = (string)corte.Attribute("name")!;
             // For a feature named "ns0:DocumentCUTTERCONTROL" the prefix is "ns0". It is resolved
             // to its namespace in the base XML and then rebound to the dnp prefix in the new
             // ticket. A prefix that cannot be resolved leaves the base ticket unchanged.
-            string prefixo = corteName.Substring(0, corteName.IndexOf(':'));
+            string prefixo = nomeCorte.Substring(0, nomeCorte.IndexOf(':'));
             string? dnpNS = corte.GetNamespaceOfPrefix(prefixo)?.NamespaceName;
             if (dnpNS == null) return baseTicket;
 
@@ -1257,18 +1257,18 @@ public sealed class ServicoImpressao : IDisposable
                 // Polaroid (ou tirinha em impressora que não corta): desliga o corte se estiver ligado no padrão.
                 papel = PapelParaCorrigir(fila, baseTicket);
                 // Applies only when the driver advertises both an "off" option and its namespace.
-                if (opcoes.CorteTirinha is { OpcaoDesligada: { } desligada } puro && puro.EspacoDesligada != null)
+                if (opcoes.CorteTirinha is { OpcaoDesligada: { } desligada } corte && corte.EspacoDesligada != null)
                 {
-                    var localLigada = puro.Opcao[(puro.Opcao.IndexOf(':') + 1)..];
+                    var localLigada = corte.Opcao[(corte.Opcao.IndexOf(':') + 1)..];
                     // The "off" option is requested only if the base XML already has the "on"
                     // option somewhere, matched by the local name after the colon.
                     if (xmlBase.Descendants(XName.Get("Option", Psf))
-                            .Any(o => (((string?)o.Attribute("name")))?.EndsWith(":" + localLigada, StringComparison.Ordinal) ?? false))
+                            .Any(o => ((string?)o.Attribute("name"))?.EndsWith(":" + localLigada, StringComparison.Ordinal) ?? false))
                     {
-                        recurso = puro.Recurso;
-                        espacoRec = puro.EspacoRecurso;
+                        recurso = corte.Recurso;
+                        espacoRec = corte.EspacoRecurso;
                         opcao = desligada;
-                        espacoOpcao = puro.EspacoDesligada;
+                        espacoOpcao = corte.EspacoDesligada;
                     }
                 }
             }
@@ -1495,8 +1495,8 @@ public sealed class ServicoImpressao : IDisposable
             var (desenhoLargura, desenhoAltura) = rotacionar ? (altura, largura) : (largura, altura);
 
             // Tamanho real da foto a 300 dpi; página maior que isso não estica a foto.
-            var larguraOriginal = imagem.PixelWidth / 300.0 * 96;
-            var alturaOriginal = imagem.PixelHeight / 300.0 * 96;
+            var larguraOriginal = imagem.PixelWidth / (double)Formatos.Dpi * 96;
+            var alturaOriginal = imagem.PixelHeight / (double)Formatos.Dpi * 96;
             // Warns only when the page is more than 5% larger than the photo on either side.
             if (desenhoLargura > larguraOriginal * 1.05 || desenhoAltura > alturaOriginal * 1.05)
                 Log.Aviso($"A página da impressora ({desenhoLargura / 96.0 * 25.4:0} x {desenhoAltura / 96.0 * 25.4:0} mm) é maior que a folha 15x10: a folha sai no tamanho real, no centro.");
@@ -1562,7 +1562,7 @@ public sealed class ServicoImpressao : IDisposable
 
         // Rendered at 300 dpi: pixels = units/96*300, so 576 units become 1800 pixels.
         var bitmap = new RenderTargetBitmap(
-            (int)Math.Round(largura / 96 * 300), (int)Math.Round(altura / 96 * 300), 300, 300, PixelFormats.Pbgra32);
+            (int)Math.Round(largura / 96 * Formatos.Dpi), (int)Math.Round(altura / 96 * Formatos.Dpi), Formatos.Dpi, Formatos.Dpi, PixelFormats.Pbgra32);
         bitmap.Render(visual);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));

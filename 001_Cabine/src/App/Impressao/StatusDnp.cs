@@ -123,12 +123,12 @@ internal static class StatusDnp
             }
 
             var fnPortas = Funcao<FnPortas>("GetPrinterPortNum");
-            var fnMidia = Funcao<FnPorta>("GetMediaCounter");
+            var fnRestantes = Funcao<FnPorta>("GetMediaCounter");
             var fnStatus = Funcao<FnStatus>("GetStatus");
-            var fnMedia = Funcao<FnTexto>("GetMedia");
+            var fnMidia = Funcao<FnTexto>("GetMedia");
             var fnSerie = Funcao<FnTexto>("GetSerialNo");
 
-            if (fnPortas is null || fnMidia is null)
+            if (fnPortas is null || fnRestantes is null)
             {
                 return leituras;
             }
@@ -149,8 +149,8 @@ internal static class StatusDnp
             {
                 leituras.Add(new LeituraDnp(
                     porta,
-                    Restantes: fnMidia(porta),
-                    Midia: Texto(fnMedia, porta),
+                    Restantes: fnRestantes(porta),
+                    Midia: Texto(fnMidia, porta),
                     Serie: Texto(fnSerie, porta),
                     Status: fnStatus is null ? 0 : fnStatus(porta),
                     Origem: _origem ?? ""));

@@ -25,7 +25,7 @@ internal static class VerificacaoCorte
     {
         Directory.CreateDirectory(pasta);
         var linhas = new List<string>();
-        void anotar(string linha) { linhas.Add(linha); Core.Infra.Log.Info("Verificação do corte: " + linha); }
+        void anotar(string linha) { linhas.Add(linha); Log.Info("Verificação do corte: " + linha); }
 
         using var servidor = new LocalPrintServer();
         var filas = servidor.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local }).ToList();
@@ -42,13 +42,13 @@ internal static class VerificacaoCorte
         }
         anotar($"Fila usada (offline, não imprime): {offline.FullName}, porta {offline.QueuePort?.Name}, XPS nativo: {offline.IsXpsDevice}.");
 
-        var ticket2 = ServicoImpressao.CriarTicket(offline, corteDuasPolegadas: true);
+        var ticketCorte = ServicoImpressao.CriarTicket(offline, corteDuasPolegadas: true);
         var ticketPadrao = ServicoImpressao.CriarTicket(offline, corteDuasPolegadas: false);
 
         // o corte mexe em bytes ESPECÍFICOS do DEVMODE: são essas posições que se procuram
         // depois nos trabalhos
         using var converter = new PrintTicketConverter(offline.Name, PrintTicketConverter.MaxPrintSchemaVersion);
-        byte[] dm2 = converter.ConvertPrintTicketToDevMode(ticket2, BaseDevModeType.UserDefault);
+        byte[] dm2 = converter.ConvertPrintTicketToDevMode(ticketCorte, BaseDevModeType.UserDefault);
         byte[] dmPadrao = converter.ConvertPrintTicketToDevMode(ticketPadrao, BaseDevModeType.UserDefault);
         var diferencas = Enumerable.Range(0, Math.Min(dm2.Length, dmPadrao.Length))
             .Where(i => dm2[i] != dmPadrao[i]).ToList();
@@ -74,49 +74,49 @@ internal static class VerificacaoCorte
 
         // as cópias que imprimem de verdade, se existirem, recebem o corte como padrão
         // durante esta conferência e o padrão delas volta para o que estava no fim
-        var de_papel = filas.FirstOrDefault(f => f != offline &&
+        var dePapel = filas.FirstOrDefault(f => f != offline &&
             (f.QueueDriver?.Name ?? "").Contains("DS-RX1", StringComparison.OrdinalIgnoreCase));
-        if (de_papel == null)
+        if (dePapel == null)
             anotar("Nenhuma DNP ligada além da cópia offline: teste do padrão da impressora pulado.");
         else
         {
-            PrintQueue? veiculo = null;
+            PrintQueue? ligada = null;
             PrintTicket? original = null;
             try
             {
-                veiculo = new PrintQueue(servidor, de_papel.Name);
+                ligada = new PrintQueue(servidor, dePapel.Name);
                 // o padrão que estava valendo ANTES desta verificação, para voltar no fim
                 try
                 {
                     using var stream = new MemoryStream();
-                    using (var xml = veiculo.UserPrintTicket?.GetXmlStream()) xml?.CopyTo(stream);
+                    using (var xml = ligada.UserPrintTicket?.GetXmlStream()) xml?.CopyTo(stream);
                     if (stream.Length > 0) { stream.Position = 0; original = new PrintTicket(stream); }
                 }
-                catch (Exception ex) { anotar($"Não foi possível guardar o padrão original da {veiculo.FullName}: {ex.Message}"); }
+                catch (Exception ex) { anotar($"Não foi possível guardar o padrão original da {ligada.FullName}: {ex.Message}"); }
                 // grava como padrão cada um dos cortes e confere lendo de volta
-                foreach (var (nome, combo) in new[] { ("2 polegadas", "CUT_2INCH"), ("padrão", "CUT_STANDARD") })
+                foreach (var (nome, opcao) in new[] { ("2 polegadas", "CUT_2INCH"), ("padrão", "CUT_STANDARD") })
                 {
                     try
                     {
-                        bool int_ok = ServicoImpressao.AplicarComoPadrao(veiculo, ServicoImpressao.CriarTicket(veiculo, combo == "CUT_2INCH"));
-                        using var lida = new PrintQueue(servidor, veiculo.Name);
-                        using var supor = lida.UserPrintTicket?.GetXmlStream();
-                        bool supor_ok = supor != null && new StreamReader(supor).ReadToEnd().Contains(combo, StringComparison.Ordinal);
-                        anotar($"Padrão da {veiculo.FullName} com corte {nome}: {(int_ok && supor_ok ? "gravado e conferido" : "FALHOU")}.");
+                        bool gravado = ServicoImpressao.AplicarComoPadrao(ligada, ServicoImpressao.CriarTicket(ligada, opcao == "CUT_2INCH"));
+                        using var lida = new PrintQueue(servidor, ligada.Name);
+                        using var xml = lida.UserPrintTicket?.GetXmlStream();
+                        bool conferido = xml != null && new StreamReader(xml).ReadToEnd().Contains(opcao, StringComparison.Ordinal);
+                        anotar($"Padrão da {ligada.FullName} com corte {nome}: {(gravado && conferido ? "gravado e conferido" : "FALHOU")}.");
                     }
-                    catch (Exception ex) { anotar($"Padrão da {veiculo.FullName} com corte {nome}: FALHOU ({ex.Message})."); }
+                    catch (Exception ex) { anotar($"Padrão da {ligada.FullName} com corte {nome}: FALHOU ({ex.Message})."); }
                 }
             }
             catch (Exception ex) { anotar("Teste do padrão da impressora interrompido: " + ex.Message); }
             finally
             {
-                RestaurarPadrao(servidor, veiculo, original, anotar);
-                veiculo?.Dispose();
+                RestaurarPadrao(servidor, ligada, original, anotar);
+                ligada?.Dispose();
             }
         }
 
         // a configuração guardada pela janela da DNP, se houver, entra como mais dois testes
-        var mini = new CalibracaoImpressora();
+        var calibracao = new CalibracaoImpressora();
         var jpegTeste = File.ReadAllBytes(jpeg);
         var ids = new List<int>();
         try
@@ -136,7 +136,7 @@ internal static class VerificacaoCorte
             foreach (var (arquivo, metodo) in testes)
             {
                 var antes = IdsDaFila(offline.Name);
-                var visual = ServicoImpressao.MontarPagina(jpegTeste, offline, ticket2, mini);
+                var visual = ServicoImpressao.MontarPagina(jpegTeste, offline, ticketCorte, calibracao);
                 offline.CurrentJobSettings.Description = arquivo;
                 if (metodo == 4)
                     ImpressaoGdi.Imprimir(offline.Name, Convert.FromBase64String(perfilTirinha!), jpegTeste, arquivo);
@@ -144,13 +144,13 @@ internal static class VerificacaoCorte
                 {
                     offline.CurrentJobSettings.CurrentPrintTicket = janela;
                     ServicoImpressao.Escrever(PrintQueue.CreateXpsDocumentWriter(offline),
-                        ServicoImpressao.MontarPagina(jpegTeste, offline, janela, mini), janela!);
+                        ServicoImpressao.MontarPagina(jpegTeste, offline, janela, calibracao), janela!);
                 }
                 else if (metodo == 1)
                 {
-                    offline.CurrentJobSettings.CurrentPrintTicket = ticket2;
+                    offline.CurrentJobSettings.CurrentPrintTicket = ticketCorte;
                     var writer = PrintQueue.CreateXpsDocumentWriter(offline);
-                    writer.WritingPrintTicketRequired += (_, e) => e.CurrentPrintTicket = ticket2;
+                    writer.WritingPrintTicketRequired += (_, e) => e.CurrentPrintTicket = ticketCorte;
                     writer.Write(visual);
                 }
                 else if (metodo == 2)
@@ -159,12 +159,12 @@ internal static class VerificacaoCorte
                     writer.WritingPrintTicketRequired += (_, e) =>
                     {
                         if (e.CurrentPrintTicketLevel == System.Windows.Xps.Serialization.PrintTicketLevel.FixedDocumentSequencePrintTicket)
-                            e.CurrentPrintTicket = ticket2;
+                            e.CurrentPrintTicket = ticketCorte;
                     };
                     writer.Write(visual);
                 }
                 else
-                    PrintQueue.CreateXpsDocumentWriter(offline).Write(visual, ticket2);
+                    PrintQueue.CreateXpsDocumentWriter(offline).Write(visual, ticketCorte);
                 Thread.Sleep(1500);   // a fila monta o arquivo de spool depois de recebido
 
                 // o trabalho que este teste pôs na fila: o que apareceu entre antes e depois
@@ -174,9 +174,9 @@ internal static class VerificacaoCorte
                 ids.Add(id);
 
                 // a configuração que o spooler anotou no próprio trabalho
-                var dork = DevModeDoTrabalho(offline.Name, id);
-                if (dork == null) { anotar($"{arquivo}: não foi possível ler a configuração do trabalho {id}."); continue; }
-                anotar($"{arquivo} (trabalho {id}): configuração do trabalho = {Describe(dork, 0, diferencas, dm2, dmPadrao)}.");
+                var dmTrabalho = DevModeDoTrabalho(offline.Name, id);
+                if (dmTrabalho == null) { anotar($"{arquivo}: não foi possível ler a configuração do trabalho {id}."); continue; }
+                anotar($"{arquivo} (trabalho {id}): configuração do trabalho = {Descrever(dmTrabalho, 0, diferencas, dm2, dmPadrao)}.");
 
                 // o arquivo que o trabalho acabou de montar na fila
                 var bytes = LerSpool(offline.Name, id);
@@ -185,12 +185,11 @@ internal static class VerificacaoCorte
                 var chave = Encoding.Unicode.GetBytes(offline.Name);
                 var onde = new List<string>();
                 // a lista de opções que segue a última configuração no arquivo
-                var sld = Encoding.ASCII;
                 int at = bytes.AsSpan().LastIndexOf(chave);
                 if (at >= 0)
                 {
                     // Nothing follows a name that ends less than 836 bytes before the end: the list is empty.
-                    var opts = at + 836 <= bytes.Length ? sld.GetString(bytes, at + 836, Math.Min(400, bytes.Length - at - 836)).Replace('\0', '|') : "";
+                    var opts = at + 836 <= bytes.Length ? Encoding.ASCII.GetString(bytes, at + 836, Math.Min(400, bytes.Length - at - 836)).Replace('\0', '|') : "";
                     anotar($"{arquivo}: lista de opções no trabalho: " + (opts.Contains("CUT", StringComparison.Ordinal) ? opts[..Math.Min(opts.Length, 400)] : "VAZIA"));
                     if (at + 74 < bytes.Length) anotar($"{arquivo}: marcação do formulário (byte 74) = 0x{bytes[at + 74]:X2}.");
                 }
@@ -199,7 +198,7 @@ internal static class VerificacaoCorte
                     {
                         // o cabeçalho do DEVMODE nesta posição tem de bater com o corte
                         if (BitConverter.ToUInt16(bytes, p + 68) == BitConverter.ToUInt16(dm2, 68))
-                            onde.Add($"posição {p}: {Describe(bytes, p, diferencas, dm2, dmPadrao)}");
+                            onde.Add($"posição {p}: {Descrever(bytes, p, diferencas, dm2, dmPadrao)}");
                     }
                 anotar($"{arquivo}: arquivo do trabalho com {bytes.Length} bytes, {onde.Count} configuração(ões) dentro: {string.Join("; ", onde)}.");
             }
@@ -233,13 +232,13 @@ internal static class VerificacaoCorte
         {
             // se o original já estava no corte de 2 polegadas, ele NÃO serve de volta:
             // volta o corte padrão
-            bool travado = false;
+            bool semCorte = false;
             if (original != null)
             {
                 using var xml = original.GetXmlStream();
-                travado = !new StreamReader(xml).ReadToEnd().Contains("CUT_2INCH", StringComparison.Ordinal);
+                semCorte = !new StreamReader(xml).ReadToEnd().Contains("CUT_2INCH", StringComparison.Ordinal);
             }
-            if (original != null && travado) ServicoImpressao.AplicarComoPadrao(ligada, original);
+            if (original != null && semCorte) ServicoImpressao.AplicarComoPadrao(ligada, original);
             else ServicoImpressao.AplicarComoPadrao(ligada, ServicoImpressao.CriarTicket(ligada, corteDuasPolegadas: false));
             using var conferido = new PrintQueue(servidor, ligada.Name);
             using var doAtual = conferido.UserPrintTicket?.GetXmlStream();
@@ -317,7 +316,7 @@ internal static class VerificacaoCorte
     }
 
     /// <summary>Diz o que está nas posições de DEVMODE que o corte mexe.</summary>
-    private static string Describe(byte[] d, int inicio, List<int> diferencas, byte[] dm2, byte[] dmPadrao)
+    private static string Descrever(byte[] d, int inicio, List<int> diferencas, byte[] dm2, byte[] dmPadrao)
     {
         bool bate(byte[] b, Func<int, bool> igual) => diferencas.All(i => inicio + i < b.Length && igual(i));
         if (bate(d, i => d[inicio + i] == dm2[i])) return "2 POLEGADAS";
